@@ -3,12 +3,6 @@ using Newtonsoft.Json.Linq;
 namespace WarhoundsModEditor.Core;
 
 /// <summary>Какая игра выбрана.</summary>
-public enum GameKind
-{
-    Warhounds,
-    Sparta2035,
-}
-
 public static class GameIdentity
 {
     public static uint AppId(GameKind kind) => kind == GameKind.Warhounds ? 3929470u : 3225010u;

@@ -3,7 +3,6 @@ using Newtonsoft.Json.Linq;
 namespace WarhoundsModEditor.Core;
 
 /// <summary>Определяет типы полей по всем записям конфига (без встроенной JSON-схемы) и ищет ссылки на справочники.</summary>
-public enum FieldKind { Bool, Int, Float, String, StringList, Object, ObjectList, Json }
 
 public sealed class FieldSchema
 {

@@ -3,4 +3,4 @@ namespace WarhoundsModEditor.Core;
 /// <summary>
 /// Texture is the first member, so it is default(ShaderPropertyKind).
 /// </summary>
-public enum ShaderPropertyKind { Texture, Color, Float, Toggle, Range, Vector, Choice, DiffusionProfile }
+public enum ShaderPropertyKind { Texture, Color, Float, Int, Toggle, Range, Vector, Choice, DiffusionProfile }

@@ -177,7 +177,7 @@ internal sealed class ColorPickerDialog : Form
         var x = chroma * (1f - Math.Abs(hue / 60f % 2f - 1f));
         var m = value - chroma;
         // The % 6 folds hue 360 back into sector 0, so it gives the same colour as hue 0.
-        var (r, g, b) = (int)(hue / 60f) % 6 switch
+        var (r, g, b) = ((int)(hue / 60f) % 6) switch
         {
             0 => (chroma, x, 0f), 1 => (x, chroma, 0f), 2 => (0f, chroma, x),
             3 => (0f, x, chroma), 4 => (x, 0f, chroma), _ => (chroma, 0f, x),

@@ -348,7 +348,7 @@ public sealed class ConfigEditorControl : UserControl
         // getters return it instead of this snapshot.
         JObject shown = entry.Current ?? entry.Base!;
         grid.SelectedObject = new JObjectView(context, schema,
-            () => entry.Current ?? shown, () => entry.Current ?? shown, () => entry.Base, top: true)
+            () => entry.Current ?? shown, () => entry.Current ?? shown, () => entry.Base, topLevel: true)
         {
             Flatten = Hints.Flatten.TryGetValue(document.Name, out var flatten) ? flatten : null
         };

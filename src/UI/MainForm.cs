@@ -950,7 +950,7 @@ public sealed class MainForm : Form
                 Loc.T("Не удалось определить игру. Это мод для Warhounds?\r\n\r\n«Нет» — Sparta 2035, «Отмена» — не публиковать."),
                 AppTitle, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
             if (answer == DialogResult.Cancel) return;
-            kind = answer == DialogResult.Yes ? GameKind.Sparta : GameKind.ThirdReich;
+            kind = answer == DialogResult.Yes ? GameKind.Warhounds : GameKind.Sparta2035;
         }
         // The choice is stored by display name and read back through FromName.
         settings.GameChoice = GameIdentity.DisplayName(kind.Value);
