@@ -25,8 +25,9 @@ public static class JsonIo
         // Creates missing folders so a file can be saved into a folder that does not exist yet.
         Directory.CreateDirectory(Path.GetDirectoryName(path)!);
         // Output is always re-indented and written as UTF-8 without a byte-order mark; values are
-        // kept, the file's original whitespace is not.
-        File.WriteAllText(path, token.ToString(Formatting.Indented), new UTF8Encoding(false));
+        // kept, the file's original whitespace is not. The converters overload is the one older
+        // Newtonsoft.Json builds have too (the test host loads its own 13.0.3).
+        File.WriteAllText(path, token.ToString(Formatting.Indented, Array.Empty<JsonConverter>()), new UTF8Encoding(false));
     }
 
     /// <summary>
