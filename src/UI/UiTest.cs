@@ -817,13 +817,13 @@ public static class UiTest
             Check(spawned is not null, "Превью: окно открылось");
             if (spawned is not null)
             {
-                // ждёт новых кадров после указанного, пока кадры не перестанут меняться
+                // ждёт новых кадров после указанного, пока кадры не перестанут меняться (2,5 с: под Mono кадр рисуется до 2 с)
                 int WaitForFrame(int after)
                 {
                     var watch = System.Diagnostics.Stopwatch.StartNew();
                     var lastChange = watch.ElapsedMilliseconds;
                     var count = spawned.FrameCount;
-                    while (watch.ElapsedMilliseconds < 30000 && (count <= after || watch.ElapsedMilliseconds - lastChange < 500))
+                    while (watch.ElapsedMilliseconds < 30000 && (count <= after || watch.ElapsedMilliseconds - lastChange < 2500))
                     {
                         Application.DoEvents();
                         Thread.Sleep(15);
@@ -888,7 +888,7 @@ public static class UiTest
                     .Invoke(view, [new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 0, 90, 30, 0)]);
                 typeof(PreviewView).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                     .Invoke(view, [new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, 90, 30, 0)]);
-                WaitForFrame(frames);
+                frames = WaitForFrame(frames);
                 Check(FrameHash(spawned.LastFrame) != rendered, "Превью: вращение мышью меняет кадр");
                 // перемещение средней кнопкой
                 var beforeMove = FrameHash(spawned.LastFrame);
