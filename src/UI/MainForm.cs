@@ -367,10 +367,11 @@ public sealed class MainForm : Form
     private void OpenModFolder()
     {
         if (workspace?.Mod == null) return;
-        System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(workspace.Mod.Folder)
-        {
-            UseShellExecute = true,
-        });
+        // Mono's shell execute finds xdg-open but does not start it ("Cannot find the specified file"),
+        // so off Windows the desktop's opener is started by name.
+        System.Diagnostics.Process.Start(Environment.OSVersion.Platform == PlatformID.Unix
+            ? new System.Diagnostics.ProcessStartInfo("xdg-open", $"\"{workspace.Mod.Folder}\"")
+            : new System.Diagnostics.ProcessStartInfo(workspace.Mod.Folder) { UseShellExecute = true });
     }
 
     private void BuildTree()

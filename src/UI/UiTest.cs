@@ -70,9 +70,7 @@ public static class UiTest
             void Shot(string name)
             {
                 Application.DoEvents();
-                using var bmp = new Bitmap(form.ClientSize.Width, form.ClientSize.Height);
-                form.DrawToBitmap(bmp, new Rectangle(Point.Empty, form.ClientSize));
-                bmp.Save(Path.Combine(outFolder, name + ".png"), System.Drawing.Imaging.ImageFormat.Png);
+                Capture(form, Path.Combine(outFolder, name + ".png"));
             }
 
             // модальное окно открывается на время: таймер снимает его и закрывает
@@ -84,13 +82,8 @@ public static class UiTest
                     timer.Stop();
                     var dialog = Application.OpenForms.Cast<Form>().LastOrDefault(f => f != form);
                     if (dialog is null) { return; }
-                    using (var bmp = new Bitmap(dialog.ClientSize.Width, dialog.ClientSize.Height))
-                    {
-                        dialog.DrawToBitmap(bmp, new Rectangle(Point.Empty, dialog.ClientSize));
-                        bmp.Save(Path.Combine(outFolder, name + ".png"),
-                            System.Drawing.Imaging.ImageFormat.Png);
-                        dialog.DialogResult = DialogResult.Cancel;
-                    }
+                    Capture(dialog, Path.Combine(outFolder, name + ".png"));
+                    dialog.DialogResult = DialogResult.Cancel;
                 };
                 timer.Start();
                 open();
@@ -479,11 +472,7 @@ public static class UiTest
                 hexBox.Text = "#FF0000";
                 Leave(hexBox);
                 liveColor = ValueOf("colors", "_SpecularColor") as JArray;
-                using (var bmp = new Bitmap(picker.ClientSize.Width, picker.ClientSize.Height))
-                {
-                    picker.DrawToBitmap(bmp, new Rectangle(Point.Empty, picker.ClientSize));
-                    bmp.Save(Path.Combine(outFolder, "10f_color_picker.png"), System.Drawing.Imaging.ImageFormat.Png);
-                }
+                Capture(picker, Path.Combine(outFolder, "10f_color_picker.png"));
                 picker.DialogResult = DialogResult.Cancel;
             };
             pickerTimer.Start();
@@ -874,11 +863,7 @@ public static class UiTest
                 frames = WaitForFrame(frames);
                 Check(FrameHash(spawned.LastFrame) != beforeSlider, "Превью: ползунок свойства в панели меняет кадр");
                 Shot("11_preview_main");
-                using (var bmp = new Bitmap(spawned.ClientSize.Width, spawned.ClientSize.Height))
-                {
-                    spawned.DrawToBitmap(bmp, new Rectangle(Point.Empty, spawned.ClientSize));
-                    bmp.Save(Path.Combine(outFolder, "12_preview_window.png"), System.Drawing.Imaging.ImageFormat.Png);
-                }
+                Capture(spawned, Path.Combine(outFolder, "12_preview_window.png"));
                 var rendered = FrameHash(spawned.LastFrame);
                 var view = spawned.View;
                 // вращение левой кнопкой мыши (обработчики защищённые, вызываются через отражение)
@@ -1042,6 +1027,17 @@ public static class UiTest
         log.AppendLine(failures == 0 ? "ИТОГ: ошибок нет" : "ИТОГ: ошибок " + failures);
         File.WriteAllText(Path.Combine(outFolder, "uitest.txt"), log.ToString(), new System.Text.UTF8Encoding(false));
         return failures == 0 ? 0 : 1;
+    }
+
+    // Mono's DrawToBitmap paints the control alone, without its child controls, so under Mono the
+    // picture is copied from the screen, as far as the screen shows it.
+    static void Capture(Control control, string file)
+    {
+        using var bmp = new Bitmap(control.ClientSize.Width, control.ClientSize.Height);
+        var shown = Rectangle.Intersect(control.RectangleToScreen(control.ClientRectangle), SystemInformation.VirtualScreen);
+        if (Type.GetType("Mono.Runtime") is null) { control.DrawToBitmap(bmp, new Rectangle(Point.Empty, control.ClientSize)); }
+        else if (!shown.IsEmpty) { using var graphics = Graphics.FromImage(bmp); graphics.CopyFromScreen(shown.Location, control.PointToClient(shown.Location), shown.Size); }
+        bmp.Save(file, System.Drawing.Imaging.ImageFormat.Png);
     }
 
     static void CopyFolder(string source, string target)
