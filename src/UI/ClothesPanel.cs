@@ -551,19 +551,7 @@ public sealed class ClothesPanel : UserControl
         Rectangle picture = new(e.CellBounds.X + S(6), e.CellBounds.Y + (e.CellBounds.Height - size) / 2, size, size);
         // A path with no loaded thumbnail gets the placeholder. The Loaded event repaints the
         // table once thumbnails arrive.
-        Bitmap thumbnail = workspace.Thumbnails.Get(path) ?? TextureThumbnails.Placeholder;
-        // Save and Restore keep these interpolation settings from leaking into later cells painted
-        // with the same Graphics.
-        GraphicsState state = graphics.Save();
-        graphics.InterpolationMode = InterpolationMode.HighQualityBilinear;
-        graphics.PixelOffsetMode = PixelOffsetMode.HighQuality;
-        // Серая подложка: прозрачные текстуры иначе сливаются с фоном ячейки
-        using (SolidBrush backdrop = new(Color.FromArgb(128, 128, 128)))
-            graphics.FillRectangle(backdrop, picture);
-        graphics.DrawImage(thumbnail, picture);
-        graphics.Restore(state);
-        // Subtracting 1 keeps the frame's right and bottom edges inside the picture.
-        graphics.DrawRectangle(SystemPens.ControlDark, picture.X, picture.Y, picture.Width - 1, picture.Height - 1);
+        TextureThumb.Draw(graphics, workspace.Thumbnails.Get(path) ?? TextureThumbnails.Placeholder, picture);
         // While the cell is edited, the editing control shows the text, so it is not drawn here as
         // well.
         bool editing = table.IsCurrentCellInEditMode && table.CurrentCell?.RowIndex == e.RowIndex && table.CurrentCell.ColumnIndex == e.ColumnIndex;
