@@ -516,6 +516,9 @@ public static bool MoveVariant(JObject config, int material, Variant variant, in
 if (Variants(config, material).Any(other => other.Set != variant.Set && other.Tier == tier && other.Color == color))
 return false;
 RemoveVariant(config, material, variant.TierKey, variant.ColorKey);
+// The removed set still hangs on its detached property, and Json.NET would store a copy of a
+// parented token: the set is freed first, so the caller's reference stays the one in the config.
+((JProperty)variant.Set.Parent!).Value = JValue.CreateNull();
 AddVariant(config, material, tier, color, variant.Set);
 return true;
 }
@@ -534,13 +537,13 @@ var ordered = obj.Properties()
 .ToList();
 // Rewriting is skipped when the order is already right, so an unchanged object keeps its property
 // objects. Otherwise every property is detached and added back in the new order, because a JObject
-// keeps insertion order.
+// keeps insertion order; the properties themselves go back, so their values are not copied.
 if (ordered.Select(property => property.Name).SequenceEqual(obj.Properties().Select(property => property.Name)))
 return;
 foreach (JProperty property in obj.Properties().ToList())
 property.Remove();
 foreach (JProperty property in ordered)
-obj.Add(property.Name, property.Value);
+obj.Add(property);
 }
 /// <summary>Number of shader properties a set overrides, over all property groups.</summary>
 public static int PropertyCount(JObject set)

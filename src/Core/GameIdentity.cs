@@ -72,10 +72,10 @@ public static class GameIdentity
     {
         try
         {
-            // Only a line starting at column 0 counts, and the first match wins.
+            // The key is indented under the PlayerSettings block, and the first match wins.
             foreach (var line in File.ReadLines(settingsPath))
-                if (line.StartsWith("productName:", StringComparison.Ordinal))
-                    return line["productName:".Length..].Trim();
+                if (line.TrimStart().StartsWith("productName:", StringComparison.Ordinal))
+                    return line.TrimStart()["productName:".Length..].Trim();
         }
         catch { /* не читается — по ней не определить */ }
         // A missing key or unreadable file gives "", which ByProductName turns into null.

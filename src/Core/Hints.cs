@@ -140,7 +140,7 @@ public static class Hints
     };
 
     /// <summary>Файлы, записи которых вложены в поле и устроены как записи другого файла.</summary>
-    public static readonly Dictionary<string, (string ConfigName, string FieldName)> Flatten = new()
+    public static readonly Dictionary<string, (string FieldName, string ConfigName)> Flatten = new()
     {
         [Shop] = ("data", Templates),
     };

@@ -338,7 +338,7 @@ namespace WarhoundsModEditor.Core
                     (Hash(Frame(config)) == hash, "кадр детерминирован"),
                     (tinted != hash, "цвет _BaseColor меняет кадр"),
                     (recolored != hash, "шейдер меняет кадр"),
-                    ((tier003 != hash && tier003 != tier004), "подмена «тир / цвет» меняет кадр, разные подмены различаются"),
+                    ((tier003 != hash && tier004 != hash && tier003 != tier004), "подмена «тир / цвет» меняет кадр, разные подмены различаются"),
                     (missingTexture.Pixels != null && missingTexture.IsError, "нет текстуры: кадр всё равно нарисован, причина в сообщении"),
                 })
                 {

@@ -147,7 +147,7 @@ public static class RigCli
         {
             double[] g = rig.Global(name);
             // Elements 12 to 14 of the column-order matrix are the translation.
-            Console.WriteLine($"    {name,-12} ({g[12]:0.##}, {g[13]:0.##}, {g[14]:0.##})");
+            Console.WriteLine(FormattableString.Invariant($"    {name,-12} ({g[12]:0.##}, {g[13]:0.##}, {g[14]:0.##})"));
         }
         return 0;
     }

@@ -325,6 +325,8 @@ internal sealed class PreviewView : Control
     protected override void OnMouseMove(MouseEventArgs e)
     {
         base.OnMouseMove(e);
+        // A move with no button down means the release went elsewhere (capture lost): the drag ends.
+        if (e.Button == MouseButtons.None) dragging = false;
         if (!dragging) return;
         int dx = e.X - lastMouse.X, dy = e.Y - lastMouse.Y;
         lastMouse = e.Location;

@@ -492,7 +492,7 @@ public sealed class ConfigEditorControl : UserControl
         AfterStructureChange(document.Add(group, key, data));
     }
 
-    string? AskKey(string group, string suggestion)
+    string? AskKey(string group, string suggestion, ConfigEntry? renaming = null)
     {
         for (;;)
         {
@@ -501,8 +501,8 @@ public sealed class ConfigEditorControl : UserControl
             if (string.IsNullOrEmpty(key)) return null;
             ConfigEntry? existing = document.Find(group, key);
             // A key held only by a removed entry (Current null) counts as free, so a removed game
-            // entry can be re-added under its old key.
-            if (existing == null || existing.Current == null) return key;
+            // entry can be re-added under its old key; so does the key of the entry being renamed.
+            if (existing == null || existing.Current == null || existing == renaming) return key;
             MessageBox.Show(this, Loc.F($"Запись «{key}» уже есть."), Loc.T("Идентификатор"), MessageBoxButtons.OK, MessageBoxIcon.Warning);
             // The dialog reopens with the rejected key so the user can edit it.
             suggestion = key;
@@ -535,7 +535,7 @@ public sealed class ConfigEditorControl : UserControl
     void RenameEntry()
     {
         if (selected == null) return;
-        string? key = AskKey(selected.Group, selected.Key);
+        string? key = AskKey(selected.Group, selected.Key, selected);
         // Keeping the same key is a no-op and does not mark the document changed.
         if (key == null || key == selected.Key) return;
         selected.Key = key;

@@ -270,6 +270,7 @@ public sealed class MainForm : Form
         settings.Save();
         // Editors are bound to the old workspace's documents and cannot be reused after it
         // changes.
+        foreach (var editor in editors.Values) editor.Dispose();
         editors.Clear();
         editorHost.Controls.Clear();
         current = null;
@@ -332,12 +333,21 @@ public sealed class MainForm : Form
                 AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Warning);
             return;
         }
-        var project = ModProject.Create(folder, (string)draft["id"]!, (string)draft["name"]!,
-            (string)draft["author"]!, (string)draft["gameVersion"]!);
-        // Every draft field, including description and dependencies, is copied over what Create
-        // wrote. The manifest is then saved at once.
-        foreach (var property in draft.Properties()) project.Manifest[property.Name] = property.Value;
-        project.SaveManifest();
+        ModProject project;
+        try
+        {
+            project = ModProject.Create(folder, (string)draft["id"]!, (string)draft["name"]!,
+                (string)draft["author"]!, (string)draft["gameVersion"]!);
+            // Every draft field, including description and dependencies, is copied over what Create
+            // wrote. The manifest is then saved at once.
+            foreach (var property in draft.Properties()) project.Manifest[property.Name] = property.Value;
+            project.SaveManifest();
+        }
+        catch (Exception ex)
+        {
+            MessageBox.Show(this, Loc.T("Создать мод не удалось: ") + ex.Message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+            return;
+        }
         OpenWorkspace(workspace.Game.Root, project);
     }
 
@@ -572,6 +582,7 @@ public sealed class MainForm : Form
             editorHost.Controls.Clear();
             preview?.Attach(null);
         }
+        owner?.Dispose();
         // Rebuilding the tree collapses all lazy folders again.
         BuildTree();
         UpdateTitle();
@@ -717,6 +728,7 @@ public sealed class MainForm : Form
             editorHost.Controls.Clear();
             preview?.Attach(null);
         }
+        owner?.Dispose();
         RebuildTreeAndSelect(newName);
     }
 
@@ -733,6 +745,7 @@ public sealed class MainForm : Form
             current = null;
             editorHost.Controls.Clear();
         }
+        owner?.Dispose();
         BuildTree();
     }
 
@@ -1064,8 +1077,16 @@ public sealed class MainForm : Form
         var answer = MessageBox.Show(this, Loc.T("В моде есть несохранённые правки. Сохранить?"),
             AppTitle, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question);
         if (answer == DialogResult.Cancel) return false;
-        // Saving here skips the check that Save runs.
-        if (answer == DialogResult.Yes) workspace.Save();
+        // Saving here skips the check that Save runs. A failed save keeps the edits and the window.
+        if (answer == DialogResult.Yes)
+        {
+            try { workspace.Save(); }
+            catch (Exception ex)
+            {
+                MessageBox.Show(this, Loc.T("Сохранить не удалось: ") + ex.Message, AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return false;
+            }
+        }
         return true;
     }
 

@@ -167,11 +167,12 @@ internal static class PublishDialog
                 // `updating` is fixed when the dialog opens. After a creation in this same dialog
                 // the note stays disabled and an empty note is sent.
                 var submit = SteamUGC.SubmitItemUpdate(updateHandle, updating ? changeNote.Text : "");
-                submitCall = CallResult<SubmitItemUpdateResult_t>.Create((result, failure) =>
+                CallResult<SubmitItemUpdateResult_t>? thisCall = null;
+                thisCall = submitCall = CallResult<SubmitItemUpdateResult_t>.Create((result, failure) =>
                 {
                     // Drops a late result after a timeout Fail has already returned the dialog to
-                    // idle.
-                    if (stage != Stage.Uploading) return;
+                    // idle, or one of an earlier try that a later upload replaced.
+                    if (stage != Stage.Uploading || thisCall != submitCall) return;
                     if (failure) { Fail(Loc.T("Связь со Steam прервалась во время загрузки.")); return; }
                     if (result.m_eResult == EResult.k_EResultOK)
                     {
@@ -212,11 +213,12 @@ internal static class PublishDialog
             void CreateItem()
             {
                 var handle = SteamUGC.CreateItem(new AppId_t(GameIdentity.AppId(game)), EWorkshopFileType.k_EWorkshopFileTypeCommunity);
-                createCall = CallResult<CreateItemResult_t>.Create((result, failure) =>
+                CallResult<CreateItemResult_t>? thisCall = null;
+                thisCall = createCall = CallResult<CreateItemResult_t>.Create((result, failure) =>
                 {
                     // Drops a late result after a timeout Fail has already returned the dialog to
-                    // idle.
-                    if (stage != Stage.CreatingItem) return;
+                    // idle, or one of an earlier try that a later creation replaced.
+                    if (stage != Stage.CreatingItem || thisCall != createCall) return;
                     if (failure) { Fail(Loc.T("Связь со Steam прервалась при создании предмета.")); return; }
                     if (result.m_eResult != EResult.k_EResultOK)
                     {

@@ -108,6 +108,8 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
     private ShaderDefinition? shader;
     private string shaderName = "";
     private bool isDefault;
+    /// <summary>The bold font of the section labels, made once for all of them.</summary>
+    private System.Drawing.Font? sectionFont;
     private bool canEdit;
     private System.Func<System.Windows.Forms.AutoCompleteStringCollection>? texturePaths;
 
@@ -439,7 +441,7 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
         Text = text, Dock = System.Windows.Forms.DockStyle.Top, Height = RowHeight,
         TextAlign = System.Drawing.ContentAlignment.BottomLeft,
         Padding = new System.Windows.Forms.Padding(4, 0, 0, 2),
-        Font = new System.Drawing.Font(Font, System.Drawing.FontStyle.Bold),
+        Font = sectionFont ??= new System.Drawing.Font(Font, System.Drawing.FontStyle.Bold),
     };
 
     /// <summary>Строка с подписью и кнопкой «убрать»; поле добавляет вызывающий.</summary>

@@ -58,6 +58,32 @@ public class MainFormTests
     }
 
     [Fact]
+    public void AFailedSaveOnClosingKeepsTheWindowAndTheEdits()
+    {
+        using var form = Open(out string mod);
+        UiTest.Prop(form.TestOpen("Abilities", "", "AccurateShot")!, "rechargeDuration")!.SetValue(null, "5");
+        // A file where the patch folder belongs makes the save fail.
+        Directory.Delete(Path.Combine(mod, "Configs"), true);
+        File.WriteAllText(Path.Combine(mod, "Configs"), "");
+        // The first box asks to save (Yes), the next one reports the failure (OK).
+        var boxes = new List<Form>();
+        using var driver = new System.Windows.Forms.Timer { Interval = 50 };
+        driver.Tick += (_, _) =>
+        {
+            if (Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form && !boxes.Contains(f)) is { } box)
+            {
+                boxes.Add(box);
+                box.DialogResult = boxes.Count == 1 ? DialogResult.Yes : DialogResult.OK;
+            }
+        };
+        driver.Start();
+        form.Close();
+        Assert.Equal(2, boxes.Count);
+        Assert.False(form.IsDisposed);
+        Assert.True(form.TestWorkspace!.HasUnsavedChanges);
+    }
+
+    [Fact]
     public void AClothesConfigIsDuplicatedRenamedAndDeletedInTheModOnly()
     {
         using var form = Open(out string mod);

@@ -89,6 +89,14 @@ public class PublishTests : IDisposable
     }
 
     [Fact]
+    public void TheGameIsDetectedFromTheProductNameInTheProjectSettings()
+    {
+        var repo = typeof(PublishTests).Assembly.Location;
+        while (!Directory.Exists(Path.Combine(repo, "stubs", "game"))) repo = Path.GetDirectoryName(repo)!;
+        Assert.Equal(GameKind.Warhounds, GameIdentity.Detect(GameData.FindRoot(Path.Combine(repo, "stubs", "game"))!));
+    }
+
+    [Fact]
     public void EnsureInitFailsWithItsMessageWithoutTheWorkshopSetting()
     {
         Steam.Shutdown();

@@ -21,6 +21,22 @@ public class StandInGameTests
         File.Delete(report);
     }
 
+    /// <summary>The clothes panel keeps the sets it shows and edits them in place, also after the keys are reordered.</summary>
+    [Fact]
+    public void VariantSetsStayInTheConfigWhenKeysAreMovedOrAddedAhead()
+    {
+        var hat = (JObject)new GameData(GameData.FindRoot(Game())!).Load("ClothingConfig/ClothesTexturesConfigs/arafatkaHat_Hat_Male")!;
+        var variants = ClothesTextures.Variants(hat, 0);
+        Assert.True(ClothesTextures.MoveVariant(hat, 0, variants[3], 0, 0));
+        Assert.Same(variants[3].Set, ClothesTextures.FindSet(hat, 0, "00", "000"));
+        Assert.Same(variants[0].Set, ClothesTextures.FindSet(hat, 0, "00", "001"));
+
+        var added = ClothesTextures.NewSet(null!);
+        Assert.True(ClothesTextures.AddVariant(hat, 0, 1, 0, added));
+        Assert.Same(added, ClothesTextures.FindSet(hat, 0, "01", "000"));
+        Assert.Same(variants.Last().Set, ClothesTextures.FindSet(hat, 0, "01", "001"));
+    }
+
     [Fact]
     public void PreviewCliWritesAPng()
     {
