@@ -73,9 +73,9 @@ public static class GameIdentity
         try
         {
             // The key is indented under the PlayerSettings block, and the first match wins.
-            foreach (var line in File.ReadLines(settingsPath))
-                if (line.TrimStart().StartsWith("productName:", StringComparison.Ordinal))
-                    return line.TrimStart()["productName:".Length..].Trim();
+            foreach (var line in File.ReadLines(settingsPath).Select(line => line.TrimStart()))
+                if (line.StartsWith("productName:", StringComparison.Ordinal))
+                    return line["productName:".Length..].Trim();
         }
         catch { /* не читается — по ней не определить */ }
         // A missing key or unreadable file gives "", which ByProductName turns into null.
