@@ -38,12 +38,12 @@ internal static class Program
         if (args.Length >= 3 && args[0] == "--previewtest")
         {
             // Preview modes always use Russian and ignore saved settings.
-            Core.Loc.SetLanguage("ru");
+            Core.Loc.SetLanguage(Core.Loc.Russian);
             return Preview.PreviewCli.RunAll(args);
         }
         if (args.Length >= 4 && args[0] == "--preview")
         {
-            Core.Loc.SetLanguage("ru");
+            Core.Loc.SetLanguage(Core.Loc.Russian);
             return Preview.PreviewCli.Run(args);
         }
 
@@ -52,7 +52,7 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         if (args.Length >= 4 && args[0] == "--uitest")
         {
-            Core.Loc.SetLanguage(args.Length >= 5 ? args[4] : "ru");
+            Core.Loc.SetLanguage(args.Length >= 5 ? args[4] : Core.Loc.Russian);
             return UI.UiTest.Run(args[1], args[2], args[3]);
         }
 

@@ -81,21 +81,17 @@ public static readonly string[] KnownShaders =
 // Texture formats the game reads from a mod folder, and model formats it imports.
 static readonly string[] ModTextureExtensions = { ".png", ".jpg", ".jpeg" };
 public static readonly string[] ModelExtensions = { ".fbx", ".obj", ".glb", ".gltf" };
-static string RelativeToRoot(string root, ref RootPath full)
+static string RelativeToRoot(string root, string full)
 {
 // The separator is appended so that "C:\Game\Mods2" is not taken for a child of "C:\Game\Mods".
 // Example: root "C:\Game\Mods" and "C:\Game\Mods\a\b.png" give "a/b.png". The match ignores case,
 // and full must already be a full path.
 string prefix = Path.GetFullPath(root).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-if (!full.full.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase))
+if (!full.StartsWith(prefix, System.StringComparison.OrdinalIgnoreCase))
 return null;
-return full.full.Substring(prefix.Length).Replace('\\', '/');
+return full.Substring(prefix.Length).Replace('\\', '/');
 }
-struct RootPath
-{
-public string full;
-}
-/// <summary>Where a mesh's file lives, for the report on an UID preview.</summary>
+/// <summary>Where an asset's file lives, for the check's report.</summary>
 public enum AssetSource
 {
 /// <summary>the current mod's folder</summary>
@@ -261,24 +257,24 @@ problem = model
 : Loc.F($"«{Path.GetFileName(file)}»: это не текстура. Текстура — файл png, jpg, tga или psd.");
 return null;
 }
-var full = new RootPath { full = Path.GetFullPath(file) };
+var full = Path.GetFullPath(file);
 // The Mods folder is checked first. A file under Mods but in no mod is rejected rather than tried
 // as a project asset.
-if (workspace.Mod != null && RelativeToRoot(workspace.Mod.ModsRoot, ref full) != null)
+if (workspace.Mod != null && RelativeToRoot(workspace.Mod.ModsRoot, full) != null)
 {
-string mod = workspace.Mod.AssetPathOf(file);
-if (mod == null)
+string assetPath = workspace.Mod.AssetPathOf(file);
+if (assetPath == null)
 {
 problem = Loc.T("Файл лежит в папке Mods, но не внутри папки какого-либо мода: положите его в папку мода.");
 return null;
 }
-return mod;
+return assetPath;
 }
 var resolver = new AssetResolver(workspace.Game, workspace.Mod);
 string projectRoot = resolver.ProjectRoot;
 // ProjectRoot is null when the game copy has no Unity project. Then only mod files can be
 // referenced.
-string gamePath = projectRoot == null ? null : RelativeToRoot(projectRoot, ref full);
+string gamePath = projectRoot == null ? null : RelativeToRoot(projectRoot, full);
 if (gamePath != null)
 {
 if (!AssetResolver.IsGameAssetPath(gamePath))
@@ -300,10 +296,10 @@ part == BodyParts[0] ? "" : part;
 public static List<string> GetBodyParts(JObject config, int material)
 {
 // An out-of-range index or a missing array gives an empty list; nothing is created.
-var part = config[PaintableMesh] is JArray parts && material >= 0 && material < parts.Count
-? parts[material] as JArray
+var materialParts = config[PaintableMesh] is JArray meshes && material >= 0 && material < meshes.Count
+? meshes[material] as JArray
 : null;
-return part?.Select(token => token.Type == JTokenType.String ? (string)token : token.ToString()).ToList()
+return materialParts?.Select(token => token.Type == JTokenType.String ? (string)token : token.ToString()).ToList()
 ?? new List<string>();
 }
 /// <summary>
@@ -648,7 +644,7 @@ if (shaders[index].Type == JTokenType.String &&
 System.Array.IndexOf(KnownShaders, shader) < 0)
 report(IssueSeverity.Warning, Loc.F($"shaders[{index}]: шейдера «{shader}» нет в списке игры ({string.Join(", ", KnownShaders)}), игра подставит {DefaultShader}"));
 // Pairs are gathered across all materials; only whether any exist is used.
-var sets = new HashSet<(int Tier, int Color)>();
+var pairs = new HashSet<(int Tier, int Color)>();
 for (int material = 0; material < expected; material++)
 {
 foreach (Variant variant in Variants(config, material))
@@ -663,7 +659,7 @@ else
 // "007" are expected.
 if (variant.TierKey != TierKey(tier) || variant.ColorKey != ColorKey(color))
 report(IssueSeverity.Error, Loc.F($"{id}: ключи должны быть записаны как «{TierKey(tier)}» и «{ColorKey(color)}», иначе игра не найдёт текстуры"));
-sets.Add((tier, color));
+pairs.Add((tier, color));
 }
 }
 }
@@ -672,7 +668,7 @@ sets.Add((tier, color));
 string name = shortName.EndsWith(expectedEnding, System.StringComparison.Ordinal)
 ? shortName.Substring(0, shortName.Length - expectedEnding.Length)
 : shortName;
-if (sets.Count == 0 && !TierColorName.IsMatch(name))
+if (pairs.Count == 0 && !TierColorName.IsMatch(name))
 report(IssueSeverity.Warning, Loc.T("в materials нет ни одного варианта «тир / цвет»: предмет в игре не появится"));
 if (System.Array.IndexOf(CategoriesWithParents, category) >= 0 &&
 (config[CanBeUsedOnlyWith] as JArray is not { Count: > 0 }))
@@ -719,7 +715,7 @@ CheckModel(workspace, config, report);
 public static AssetSource ClassifyAsset(Workspace workspace, string path, bool model)
 {
 // A file that exists in the current mod wins over every other reading of the path.
-if (workspace.Mod?.AssetFile(path) is { } модФайл && File.Exists(модФайл))
+if (workspace.Mod?.AssetFile(path) is { } modFile && File.Exists(modFile))
 return AssetSource.Mod;
 // Any path that is neither an existing mod file nor accepted by IsGameAssetPath is ThroughProject.
 // An accepted path must start with "Assets/". It counts as Game when it is in the game's known
@@ -762,9 +758,9 @@ if (!relative.StartsWith("Assets/", System.StringComparison.OrdinalIgnoreCase))
 return null;
 // Example: mod folder "MyMod" and path "Assets/Tex/a.png" give "MyMod/Assets/Tex/a.png", returned
 // only if that file exists.
-string mod = workspace.Mod.FolderName + "/" + relative;
-string file = workspace.Mod.AssetFile(mod);
-return file != null && File.Exists(file) ? mod : null;
+string modPath = workspace.Mod.FolderName + "/" + relative;
+string file = workspace.Mod.AssetFile(modPath);
+return file != null && File.Exists(file) ? modPath : null;
 }
 /// <summary>The same file under the current mod's folder, relative to the
 /// Mods folder, or null when there is no such file.</summary>
@@ -866,8 +862,8 @@ return;
 }
 // Any gender other than Female, compared ignoring case, uses the male rig, including a missing
 // one.
-string kind = config["gender"]?.ToString().Equals("Female", System.StringComparison.OrdinalIgnoreCase) == true ? "female" : "male";
-var rig = RigDefinition.Load(kind);
+string gender = config["gender"]?.ToString().Equals("Female", System.StringComparison.OrdinalIgnoreCase) == true ? "female" : "male";
+var rig = RigDefinition.Load(gender);
 var missing = joints.Where(name => !rig.Has(name)).ToList();
 if (missing.Count > 0)
 {

@@ -133,7 +133,7 @@ public static class Hints
         },
 
         // Одежда: пол, категория и исходные ассеты предмета.
-        ["ClothingConfig/ClothesTexturesConfigs"] = new (string, string[])[]
+        [ClothesTextures.HintConfig] = new (string, string[])[]
         {
             (Loc.T("1. Предмет"), new[] { "gender", "itemCategory", "sourceFbx", "spawnFromAddressables", "prefabAddressable" }),
         },
@@ -167,7 +167,7 @@ public static class Hints
 
     /// <summary>Имя, под которым файл описан в подсказках: у файлов одежды — одно общее.</summary>
     public static string Canonical(string configName)
-        => ClothesTextures.IsConfig(configName) ? "ClothingConfig/ClothesTexturesConfigs" : configName;
+        => ClothesTextures.IsConfig(configName) ? ClothesTextures.HintConfig : configName;
 
     /// <summary>Поля среднего слоя: вместо них в панели склейка, которую она сама из них составит.</summary>
     public static bool IsHidden(string configName, string fieldName)

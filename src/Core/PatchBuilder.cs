@@ -15,13 +15,13 @@ public static class PatchBuilder
         if (baseRoot == null) return current.DeepClone();
 
         var arrayKeys = ConfigMerger.GetArrayKeys(configName);
-        var rootKey = ConfigMerger.GetRootKeyFields(configName);
+        var rootKeyFields = ConfigMerger.GetRootKeyFields(configName);
 
         // Root arrays are diffed item by item only when the config declares root key fields;
         // otherwise the whole array is compared.
-        if (baseRoot is JArray baseArray && current is JArray currentArray && rootKey != null)
+        if (baseRoot is JArray baseArray && current is JArray currentArray && rootKeyFields != null)
         {
-            var diff = DiffKeyedArray(baseArray, currentArray, rootKey, arrayKeys);
+            var diff = DiffKeyedArray(baseArray, currentArray, rootKeyFields, arrayKeys);
             // An empty diff returns null, which makes WritePatch delete the patch file.
             return diff.Count == 0 ? null : diff;
         }
@@ -53,11 +53,11 @@ public static class PatchBuilder
                 continue;
             }
             if (baseValue is JArray baseChildArray && value is JArray currentChildArray
-                && arrayKeys.TryGetValue(property.Name, out var keyList))
+                && arrayKeys.TryGetValue(property.Name, out var keyField))
             {
                 // Arrays are diffed by key only when their property name has declared key fields;
                 // any other changed array is copied whole.
-                var childDiff = DiffKeyedArray(baseChildArray, currentChildArray, ConfigMerger.SplitKey(keyList), arrayKeys);
+                var childDiff = DiffKeyedArray(baseChildArray, currentChildArray, ConfigMerger.SplitKey(keyField), arrayKeys);
                 if (childDiff.Count > 0) patch[property.Name] = childDiff;
                 continue;
             }
@@ -100,7 +100,7 @@ public static class PatchBuilder
             // A base item missing any key field cannot be addressed, so its removal is skipped.
             if (removal.Count != keyFields.Length) continue;
             // Removals follow all additions and changes, e.g. {"id": 5, "_remove": true}.
-            removal["_remove"] = true;
+            removal[ConfigMerger.RemoveItemProperty] = true;
             patch.Add(removal);
         }
         return patch;

@@ -31,7 +31,7 @@ public sealed class ReferenceIndex
         }
 
         // The same lookup chain as Workspace.Text.
-        var texts = new HashSet<string>(workspace.Game.Localization("English").Keys);
+        var texts = new HashSet<string>(workspace.Game.Localization(GameData.DefaultLanguage).Keys);
         texts.UnionWith(workspace.Game.Localization(workspace.Language).Keys);
         if (workspace.Mod != null) texts.UnionWith(workspace.Mod.Localization(workspace.Language).Keys);
         Sources["Localization"] = texts;

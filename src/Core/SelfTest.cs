@@ -62,7 +62,7 @@ namespace WarhoundsModEditor.Core
 
             // Данные об известных полях: для всех полей всех видов схемы собираются без ошибок,
             // а ссылки проставлены.
-            foreach (string name in new[] { "Abilities", "Modules/WeaponModuleConfig", "Modules/ItemModuleConfig", "CharacterTemplates", "AreaSpawnPackConfig" })
+            foreach (string name in new[] { Hints.Abilities, Hints.Weapons, Hints.Items, Hints.Templates, Hints.SpawnPacks })
             {
                 var document = workspace.Open(name);
                 var schema = workspace.Schema(document, "", false);
@@ -144,8 +144,8 @@ namespace WarhoundsModEditor.Core
             bool added = ClothesTextures.AddVariant(entry.Current, 0, newTier, newColor, ClothesTextures.NewSet(ClothesTextures.DefaultSet(entry.Current, 0)));
             // Adding the same tier and colour again must return false.
             bool duplicate = ClothesTextures.AddVariant(entry.Current, 0, newTier, newColor, new JObject());
-            ClothesTextures.Variant added2 = ClothesTextures.Variants(entry.Current, 0).Single(variant => variant.Tier == newTier && variant.Color == newColor);
-            bool moved = ClothesTextures.MoveVariant(entry.Current, 0, added2, newTier, newColor + 1);
+            ClothesTextures.Variant addedVariant = ClothesTextures.Variants(entry.Current, 0).Single(variant => variant.Tier == newTier && variant.Color == newColor);
+            bool moved = ClothesTextures.MoveVariant(entry.Current, 0, addedVariant, newTier, newColor + 1);
             // Net variant count after these steps: one added and one removed, so
             // `pairsAfter.Count` must equal `before.Count`.
             ClothesTextures.RemoveVariant(entry.Current, 0, before[1].TierKey, before[1].ColorKey);
@@ -191,17 +191,17 @@ namespace WarhoundsModEditor.Core
 
             // Ключ цвета без лидирующего нуля: «7» вместо «007».
             var broken = (JObject)entry.Current.DeepClone();
-            var firstSet = (JObject)((JArray)broken["materials"])[0];
-            var colorSet = (JObject)firstSet.Properties().First().Value;
-            JProperty colorKey = colorSet.Properties().First();
+            var firstMaterial = (JObject)((JArray)broken["materials"])[0];
+            var firstTierColors = (JObject)firstMaterial.Properties().First().Value;
+            JProperty colorKey = firstTierColors.Properties().First();
             // The first colour key of the first tier is renamed to "7", and the check must report
             // the three-digit form.
             colorKey.Replace(new JProperty("7", colorKey.Value));
             var found = new List<string>();
             ClothesTextures.Check(workspace, document.Name, broken, (_, message) => found.Add(message));
-            bool broke = found.Any(message => message.Contains("007"));
-            if (!broke) failures++;
-            log.AppendLine($"{(broke ? "ok  " : "FAIL")} Одежда: проверка ловит ключ цвета не в виде «007»");
+            bool caught = found.Any(message => message.Contains("007"));
+            if (!caught) failures++;
+            log.AppendLine($"{(caught ? "ok  " : "FAIL")} Одежда: проверка ловит ключ цвета не в виде «007»");
             return failures;
         }
 
@@ -230,8 +230,7 @@ namespace WarhoundsModEditor.Core
 
                 var workspace = new Workspace(game, project);
                 const string name = "ClothingConfig/ClothesTexturesConfigs/arafatkaHat_Hat_Male";
-                JToken serialized = game.Load(name);
-                var original = serialized as JObject;
+                var original = game.Load(name) as JObject;
                 // Without this game config the asset checks are skipped and count as zero
                 // failures.
                 if (original == null) { log.AppendLine("skip Файлы мода: нет конфига для проверки"); return 0; }
@@ -293,8 +292,7 @@ namespace WarhoundsModEditor.Core
         {
             int failures = 0;
             var resolver = new AssetResolver(game, null);
-            var serialized = game.Load("ClothingConfig/ClothesTexturesConfigs/arafatkaHat_Hat_Male");
-            var config = serialized as JObject;
+            var config = game.Load("ClothingConfig/ClothesTexturesConfigs/arafatkaHat_Hat_Male") as JObject;
             // A missing config or an unresolvable source model skips all preview checks without
             // counting a failure.
             if (config == null || resolver.Resolve((string)config["sourceFbx"]) == null)
@@ -323,11 +321,11 @@ namespace WarhoundsModEditor.Core
                 PreviewFrame first = Frame(config);
                 int hash = Hash(first);
                 int tinted = Hash(Frame(Clone(config, c => ((JObject)c["baseTextures"][0])["properties"]["colors"]["_BaseColor"] = new JArray(0, 1, 0, 1))));
-                int recolored = Hash(Frame(Clone(config, c => c["shaders"] = new JArray("HDRP/Hair"))));
+                int reshaded = Hash(Frame(Clone(config, c => c["shaders"] = new JArray("HDRP/Hair"))));
                 // Two different tier and colour overrides must differ from the default frame and
                 // from each other.
-                int tier003 = Hash(Frame(config, "00", "003"));
-                int tier004 = Hash(Frame(config, "00", "004"));
+                int color003 = Hash(Frame(config, "00", "003"));
+                int color004 = Hash(Frame(config, "00", "004"));
                 // A missing texture must still give a frame, with the error flag set instead of no
                 // pixels.
                 PreviewFrame missingTexture = Frame(Clone(config, c => SetTexture(c, "Assets/none/missing.png")));
@@ -337,8 +335,8 @@ namespace WarhoundsModEditor.Core
                     (first.Pixels != null && hash != 0, "кадр нарисован"),
                     (Hash(Frame(config)) == hash, "кадр детерминирован"),
                     (tinted != hash, "цвет _BaseColor меняет кадр"),
-                    (recolored != hash, "шейдер меняет кадр"),
-                    ((tier003 != hash && tier004 != hash && tier003 != tier004), "подмена «тир / цвет» меняет кадр, разные подмены различаются"),
+                    (reshaded != hash, "шейдер меняет кадр"),
+                    ((color003 != hash && color004 != hash && color003 != color004), "подмена «тир / цвет» меняет кадр, разные подмены различаются"),
                     (missingTexture.Pixels != null && missingTexture.IsError, "нет текстуры: кадр всё равно нарисован, причина в сообщении"),
                 })
                 {

@@ -14,7 +14,7 @@ public sealed class Workspace
     public ModProject? Mod { get; }
 
     /// <summary>Culture of the shown text. English stays the fallback inside.</summary>
-    public string Language { get; set; } = "English";
+    public string Language { get; set; } = GameData.DefaultLanguage;
 
     /// <summary>
     /// Keys ignore case, so "Items" and "items" open one shared document, and edits made through
@@ -102,7 +102,7 @@ public sealed class Workspace
     /// <summary>True when any config - original or added by the mod - holds the name.</summary>
     public bool ConfigNameTaken(string configName) =>
         IsGameConfig(configName) || documents.ContainsKey(configName) ||
-        (Mod is { } taken && taken.PatchedConfigs().Contains(configName, StringComparer.OrdinalIgnoreCase));
+        (Mod is { } mod && mod.PatchedConfigs().Contains(configName, StringComparer.OrdinalIgnoreCase));
 
     /// <summary>
     /// Copy of a config under a new name; the source doesn't change on disk.
@@ -208,5 +208,5 @@ public sealed class Workspace
     public string? Text(string? key) => string.IsNullOrEmpty(key) ? null
         : Mod is { } mod && mod.Localization(Language).TryGetValue(key!, out var mine) ? mine
         : Game.Localization(Language).TryGetValue(key!, out var theirs) ? theirs
-        : Game.Localization("English").TryGetValue(key!, out var english) ? english : null;
+        : Game.Localization(GameData.DefaultLanguage).TryGetValue(key!, out var english) ? english : null;
 }

@@ -106,7 +106,7 @@ public sealed class MainForm : Form
         });
 
         var langMenu = new ToolStripMenuItem("Язык интерфейса / Interface language");
-        foreach (var (code, label) in new[] { ("ru", "Русский"), ("en", "English") })
+        foreach (var (code, label) in new[] { (Loc.Russian, "Русский"), (Loc.English, "English") })
         {
             // The mark reflects the running language. It does not move on click, since the change
             // applies after a restart.
@@ -599,7 +599,7 @@ public sealed class MainForm : Form
         string? chosen = ConfigNameDialog.Show(this, title, label, initialPrefix, suffix, prefix =>
         {
             string? error = ClothesTextures.NamePartError(prefix); if (error != null) return error;
-            string name = "ClothingConfig/ClothesTexturesConfigs/" + prefix + suffix;
+            string name = ClothesTextures.Folder + prefix + suffix;
             // When renaming, the exact same name is rejected. A change of letter case alone is
             // accepted without the taken check.
             if (renaming && string.Equals(name, configName, StringComparison.Ordinal))
@@ -609,7 +609,7 @@ public sealed class MainForm : Form
         });
         // The dialog returns only the edited prefix. The full name is rebuilt from the fixed
         // folder, that prefix and the unchanged suffix.
-        return chosen == null ? null : "ClothingConfig/ClothesTexturesConfigs/" + chosen + suffix;
+        return chosen == null ? null : ClothesTextures.Folder + chosen + suffix;
     }
 
     private void DuplicateConfig()
