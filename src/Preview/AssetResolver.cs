@@ -41,8 +41,8 @@ public sealed class AssetResolver
         // A rooted path skips the mod and game lookups and is returned only if the file exists.
         if (Path.IsPathRooted(path)) return File.Exists(path) ? path : null;
         // A mod file always wins over a game file with the same relative path.
-        string? moded = mod?.AssetFile(path);
-        if (moded != null && File.Exists(moded)) return moded;
+        string? modFile = mod?.AssetFile(path);
+        if (modFile != null && File.Exists(modFile)) return modFile;
         if (projectRoot != null && IsGameAssetPath(path))
         {
             string installed = Path.Combine(projectRoot, path.Replace('/', Path.DirectorySeparatorChar));

@@ -74,12 +74,11 @@ public static class MaterialBuilder
             bag.Apply(defaults?["properties"] as JObject);
             bag.Apply(variant?["properties"] as JObject);
 
-            var name = shaderName;
             // DigitalHuman is tested first, so a name containing both words gets that kind. Any
             // other name is treated as Lit.
-            var kind = name.Contains("DigitalHuman", StringComparison.OrdinalIgnoreCase)
+            var kind = shaderName.Contains("DigitalHuman", StringComparison.OrdinalIgnoreCase)
                 ? PreviewShaderKind.DigitalHuman
-                : name.Contains("Hair", StringComparison.OrdinalIgnoreCase)
+                : shaderName.Contains("Hair", StringComparison.OrdinalIgnoreCase)
                     ? PreviewShaderKind.Hair
                     : PreviewShaderKind.Lit;
 

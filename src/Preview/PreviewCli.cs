@@ -102,9 +102,9 @@ public static class PreviewCli
             else
             {
                 // Пустой кадр — почти один фон, без силуэта модели
-                int dark = frame.Pixels.Count(pixel =>
+                int drawn = frame.Pixels.Count(pixel =>
                     Math.Abs(((pixel >> 16) & 255) - 48) > 3 || Math.Abs(((pixel >> 8) & 255) - 48) > 3 || Math.Abs((pixel & 255) - 48) > 3);
-                if (dark < 20) { empty++; report.AppendLine($"EMPTY {label}: {frame.Message}"); }
+                if (drawn < 20) { empty++; report.AppendLine($"EMPTY {label}: {frame.Message}"); }
                 else if (frame.IsError) report.AppendLine($"WARN {label}: {frame.Message}");
                 using var cell = ToBitmap(frame);
                 // Cell for index 75: 75 % 64 = 11, which is column 3 and row 1, drawn at (480,

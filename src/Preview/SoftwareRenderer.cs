@@ -157,33 +157,31 @@ public sealed class SoftwareRenderer
     static Tri Setup(PreviewModel model, RenderMaterial[] materials, int t,
         float[] sx, float[] sy, float[] invW, int width, int height)
     {
-        var result = default(Tri);
         int v0 = model.Indices[t * 3], v1 = model.Indices[t * 3 + 1], v2 = model.Indices[t * 3 + 2];
         // A default Tri has Valid = false, so Bin skips it. If any vertex lies inside the near
         // plane, the whole triangle is dropped rather than clipped.
-        float w0 = invW[v0], w1 = invW[v1], w2 = invW[v2]; if (w0 <= 0 || w1 <= 0 || w2 <= 0) return result;  // Spans the camera
+        float w0 = invW[v0], w1 = invW[v1], w2 = invW[v2]; if (w0 <= 0 || w1 <= 0 || w2 <= 0) return default;  // Spans the camera
         float x0 = sx[v0], y0 = sy[v0], x1 = sx[v1], y1 = sy[v1], x2 = sx[v2], y2 = sy[v2];
-        float area = (x1 - x0) * (y2 - y0) - (x2 - x0) * (y1 - y0); if (MathF.Abs(area) < 1e-6f) return result;
+        float area = (x1 - x0) * (y2 - y0) - (x2 - x0) * (y1 - y0); if (MathF.Abs(area) < 1e-6f) return default;
         // A slot index past the end of the materials array falls back to the last material.
         int slot = Math.Min(model.TriangleSlots[t], materials.Length - 1); var material = materials[slot];
         // Negative screen area marks a front face; back faces are drawn only for double-sided materials.
-        bool front = area < 0; if (!front && !material.DoubleSided) return result;
+        bool front = area < 0; if (!front && !material.DoubleSided) return default;
         // Bounds clipped to the viewport.
         int minX = Math.Max(0, (int)MathF.Floor(MathF.Min(x0, MathF.Min(x1, x2))));
         int maxX = Math.Min(width - 1, (int)MathF.Ceiling(MathF.Max(x0, MathF.Max(x1, x2))));
         int minY = Math.Max(0, (int)MathF.Floor(MathF.Min(y0, MathF.Min(y1, y2))));
         int maxY = Math.Min(height - 1, (int)MathF.Ceiling(MathF.Max(y0, MathF.Max(y1, y2))));
         // The triangle lies entirely outside the viewport.
-        if (minX > maxX || minY > maxY) return result;
+        if (minX > maxX || minY > maxY) return default;
         Vector2 u0 = model.Uvs[v0], u1 = model.Uvs[v1], u2 = model.Uvs[v2];
         float uvArea = MathF.Abs((u1.X - u0.X) * (u2.Y - u0.Y) - (u2.X - u0.X) * (u1.Y - u0.Y));
         // Both areas are cross products, twice the triangle area, so the factor of 2 cancels. UV
         // area 0.25 over a screen cross product of 4096 gives 0.5 * log2(2^-14) = -7.
         float lodBase = uvArea > 1e-12f ? 0.5f * MathF.Log2(uvArea / MathF.Abs(area)) : 0;
-        result = new Tri { X0 = x0, Y0 = y0, X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, W0 = w0, W1 = w1, W2 = w2,
+        return new Tri { X0 = x0, Y0 = y0, X1 = x1, Y1 = y1, X2 = x2, Y2 = y2, W0 = w0, W1 = w1, W2 = w2,
             InvArea = 1 / area, LodBase = lodBase, MinX = minX, MaxX = maxX, MinY = minY, MaxY = maxY,
             I0 = v0, I1 = v1, I2 = v2, Slot = slot, Front = front, Valid = true };
-        return result;
     }
 
     /// <summary>Two-pass binning of the valid triangles by scanline band, encounter order preserved. Transparent
@@ -196,7 +194,7 @@ public sealed class SoftwareRenderer
             if (tris[t].Valid && materials[tris[t].Slot].Transparent == transparent) ids.Add(t);
         // The sum of the three 1/w values grows as the triangle gets nearer. Sorting ascending
         // therefore puts far triangles first.
-        if (transparent) ids.Sort((a, b) => AverageInvW(tris[a]).CompareTo(AverageInvW(tris[b])));
+        if (transparent) ids.Sort((a, b) => SumInvW(tris[a]).CompareTo(SumInvW(tris[b])));
         foreach (int t in ids)
             for (int band = tris[t].MinY / Band_Rows; band <= tris[t].MaxY / Band_Rows; band++) offsets[band + 1]++;
         // Prefix sum. Offsets[b] becomes the start of band b in List, and Offsets[bands] becomes
@@ -234,7 +232,7 @@ public sealed class SoftwareRenderer
         public bool Front, Valid;
     }
 
-    static float AverageInvW(in Tri t) => t.W0 + t.W1 + t.W2;
+    static float SumInvW(in Tri t) => t.W0 + t.W1 + t.W2;
 
     void RasterizeVisibility(PreviewModel model, RenderMaterial[] materials, Tri[] tris, int t, int bandY0, int bandY1, int width)
     {
@@ -383,8 +381,8 @@ public sealed class SoftwareRenderer
         if (material.Kind != PreviewShaderKind.Lit && material.Smoothness != null)
         {
             float smoothU = uv.X * material.SmoothnessSt.X + material.SmoothnessSt.Z, smoothV = uv.Y * material.SmoothnessSt.Y + material.SmoothnessSt.W;
-            material.Smoothness.Sample(smoothU, smoothV, tri.LodBase + material.SmoothnessLodOffset, out float a, out _, out _, out _);
-            smoothness = material.SmoothnessMin + (material.SmoothnessMax - material.SmoothnessMin) * a;
+            material.Smoothness.Sample(smoothU, smoothV, tri.LodBase + material.SmoothnessLodOffset, out float smoothSample, out _, out _, out _);
+            smoothness = material.SmoothnessMin + (material.SmoothnessMax - material.SmoothnessMin) * smoothSample;
         }
         ao = Math.Clamp(ao, 0, 1); smoothness = Math.Clamp(smoothness, 0, 1); metallic = Math.Clamp(metallic, 0, 1);
 
@@ -407,8 +405,7 @@ public sealed class SoftwareRenderer
             // term.
             float nDotH = MathF.Max(Vector3.Dot(normal, halfVector), 0), lDotH = MathF.Max(Vector3.Dot(viewDir, halfVector), 0);
             float blinnD = (roughExp + 2) / (2 * MathF.PI) * MathF.Pow(nDotH, roughExp);
-            var base2 = (f0 + (Vector3.One - f0) * MathF.Pow(1 - lDotH, 5)) * (blinnD * nDotL * intensity * 0.25f);
-            specularDirect += base2;
+            specularDirect += (f0 + (Vector3.One - f0) * MathF.Pow(1 - lDotH, 5)) * (blinnD * nDotL * intensity * 0.25f);
         }
         // Non-lit shaders tint the specular lobes and weight them by the primary and secondary specular settings.
         if (material.Kind != PreviewShaderKind.Lit) specularDirect = specularDirect * material.SpecularColor * (material.Specular * 3 + material.SecondarySpecular * 1.5f);

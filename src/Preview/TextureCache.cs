@@ -275,8 +275,8 @@ public sealed class TextureStore(AssetResolver resolver)
     {
         width = height = 0; rgba = Array.Empty<byte>(); byte[][] planes;
         int bytesPerSample;
-        int ReadU16(int iw) => (data[iw] << 8) | data[iw + 1];
-        long ReadU32(int ok) => ((long)data[ok] << 24) | ((long)data[ok + 1] << 16) | ((long)data[ok + 2] << 8) | data[ok + 3];
+        int ReadU16(int at) => (data[at] << 8) | data[at + 1];
+        long ReadU32(int at) => ((long)data[at] << 24) | ((long)data[at + 1] << 16) | ((long)data[at + 2] << 8) | data[at + 3];
         // For 16-bit data this reads only the first, most significant byte of each big-endian
         // sample.
         byte Sample(int channel, int pixel) => planes[channel][pixel * bytesPerSample];
@@ -366,12 +366,12 @@ public sealed class TextureStore(AssetResolver resolver)
         rgba = new byte[width * height * 4];
         for (int i = 0; i < width * height; i++)
         {
-            byte y = Sample(0, i);
-            byte r = gray ? y : (channels > 1 ? Sample(1, i) : y);
-            byte g = gray ? y : (channels > 2 ? Sample(2, i) : y);
+            byte r = Sample(0, i);
+            byte g = gray ? r : (channels > 1 ? Sample(1, i) : r);
+            byte b = gray ? r : (channels > 2 ? Sample(2, i) : r);
             // Channels 0, 1 and 2 go to R, G and B; missing channels repeat channel 0, and
             // grayscale copies it into all three.
-            rgba[i * 4] = (byte)y; rgba[i * 4 + 1] = r; rgba[i * 4 + 2] = g;
+            rgba[i * 4] = r; rgba[i * 4 + 1] = g; rgba[i * 4 + 2] = b;
             rgba[i * 4 + 3] = channels > alpha ? Sample(alpha, i) : (byte)255;
         }
         return true;

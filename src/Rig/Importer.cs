@@ -54,21 +54,21 @@ public sealed class AutoSkin
         // Example with softening 0.5: distances 0 and 0.5 give 1/0.5^4 = 16 and 1/1^4 = 1, so
         // weights of 16/17 ≈ 0.94 and 1/17 ≈ 0.06.
         var closest = dist.OrderBy(pair => pair.Value).Take(MaxInfluences)
-                          .Select(pair => (pair.Key, (float)(1.0 / Math.Pow(pair.Value + Softening, 4.0))))
+                          .Select(pair => (pair.Key, Weight: (float)(1.0 / Math.Pow(pair.Value + Softening, 4.0))))
                           .ToList();
         float total = 0;
-        foreach (var c in closest) total += c.Item2;
+        foreach (var c in closest) total += c.Weight;
         // The weights written sum to 1. Softening keeps every term finite and the total above
         // zero.
-        foreach (var c in closest) weights[c.Key] = c.Item2 / total;
+        foreach (var c in closest) weights[c.Key] = c.Weight / total;
     }
 
     static float DistanceToSegment(Vector3 p, Vector3 a, Vector3 b)
     {
         var d = b - a;
-        float len = d.LengthSquared();
+        float lengthSquared = d.LengthSquared();
         // t is the projection clamped to the segment ends; a zero-length segment measures from a.
-        float t = len > 1e-9f ? Math.Clamp(Vector3.Dot(p - a, d) / len, 0f, 1f) : 0f;
+        float t = lengthSquared > 1e-9f ? Math.Clamp(Vector3.Dot(p - a, d) / lengthSquared, 0f, 1f) : 0f;
         return Vector3.Distance(p, a + d * t);
     }
 }
@@ -304,9 +304,9 @@ public static class FbxPreparer
             foreach (int id in part.BoneIds)
             {
                 string bone = part.Bones[id];
-                int slot = boneNames.IndexOf(bone);
-                if (slot < 0) { slot = boneNames.Count; boneNames.Add(bone); }
-                boneIds.Add(slot);
+                int mergedId = boneNames.IndexOf(bone);
+                if (mergedId < 0) { mergedId = boneNames.Count; boneNames.Add(bone); }
+                boneIds.Add(mergedId);
             }
             foreach (var slot in part.Slots)
                 result.Slots.Add(slot.Select(i => i + vertexOffset).ToArray());
