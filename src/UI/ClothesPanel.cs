@@ -338,9 +338,9 @@ public sealed class ClothesPanel : UserControl
         {
             string file = DropFiles.First(e.Data);
             // CanEdit is checked again at drop time.
-            var point = CanEdit ? TextureCellAt(e) : null;
-            if (file != null && point != null)
-                DropTexture(file, point.RowIndex, point.ColumnIndex);
+            var cell = CanEdit ? TextureCellAt(e) : null;
+            if (file != null && cell != null)
+                DropTexture(file, cell.RowIndex, cell.ColumnIndex);
         };
     }
 
@@ -575,8 +575,8 @@ public sealed class ClothesPanel : UserControl
     private static string FitPath(string text, Font font, int width)
     {
         TextFormatFlags flags = TextFormatFlags.NoPrefix | TextFormatFlags.SingleLine | TextFormatFlags.NoPadding;
-        int forWidth(string candidate) => TextRenderer.MeasureText(candidate, font, new Size(int.MaxValue, int.MaxValue), flags).Width;
-        if (forWidth(text) <= width) return text;
+        int widthOf(string candidate) => TextRenderer.MeasureText(candidate, font, new Size(int.MaxValue, int.MaxValue), flags).Width;
+        if (widthOf(text) <= width) return text;
         int slash = text.LastIndexOf('/');
         // A path with no slash, or only a leading one, is returned whole; EndEllipsis in the
         // caller then cuts its end.
@@ -590,7 +590,7 @@ public sealed class ClothesPanel : UserControl
         {
             int mid = (low + high) / 2;
             string candidate = text[..mid] + "…/" + tail;
-            if (forWidth(candidate) <= width)
+            if (widthOf(candidate) <= width)
             {
                 best = candidate;
                 low = mid + 1;
@@ -841,8 +841,8 @@ public sealed class ClothesPanel : UserControl
             original = variant == null ? ClothesTextures.DefaultSet(basis, material)
                 : ClothesTextures.FindSet(basis, material, variant.TierKey, variant.ColorKey);
         // These are the default set's properties in the config being edited.
-        JObject vanilla = ClothesTextures.DefaultSet(config, material)?["properties"] as JObject;
-        propsPanel.ShowSet(info.Set, original, vanilla, shader, variant == null, heading, CanEdit, PathSource);
+        JObject defaultProperties = ClothesTextures.DefaultSet(config, material)?["properties"] as JObject;
+        propsPanel.ShowSet(info.Set, original, defaultProperties, shader, variant == null, heading, CanEdit, PathSource);
     }
 
     /// <summary>Подсказки путей текстур: текстуры игры и картинки мода.</summary>
@@ -1163,9 +1163,9 @@ public sealed class ClothesPanel : UserControl
     /// <summary>Бросить можно файл на текстурную ячейку, если панель редактируема.</summary>
     private void OnTableDragEnter(object sender, DragEventArgs e)
     {
-        var point = CanEdit ? TextureCellAt(e) : null;
+        var cell = CanEdit ? TextureCellAt(e) : null;
         // Copy only when editable, a file is dragged, and the cursor is over a texture cell.
-        e.Effect = CanEdit && DropFiles.First(e.Data) != null && point != null
+        e.Effect = CanEdit && DropFiles.First(e.Data) != null && cell != null
             ? DragDropEffects.Copy : DragDropEffects.None;
     }
 

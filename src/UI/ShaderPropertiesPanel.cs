@@ -780,22 +780,22 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
         // Maps a value to a trackbar tick. With range 0–2 and 1000 steps, 0.5 gives tick 250. The
         // clamp keeps values outside the range on the trackbar's edge, because TrackBar.Value
         // throws when set out of range.
-        int slider(float number) => System.Math.Clamp(
+        int toTick(float number) => System.Math.Clamp(
             (int)System.Math.Round((number - min) / (max - min) * steps), 0, steps);
-        float onTick(int tick)
+        float fromTick(int tick)
         {
-            // The inverse of slider: tick 250 of 1000 on range 0–2 gives 0.5. On a whole range the
+            // The inverse of toTick: tick 250 of 1000 on range 0–2 gives 0.5. On a whole range the
             // result is rounded to an integer.
             float result = min + (float)tick / steps * (max - min);
             return whole ? System.MathF.Round(result) : result;
         }
-        var slider_ = new WheelSafeTrackBar
+        var slider = new WheelSafeTrackBar
         {
             Dock = System.Windows.Forms.DockStyle.Fill,
             Minimum = 0, Maximum = steps, TickStyle = System.Windows.Forms.TickStyle.None,
             AutoSize = false, Height = RowHeight - 2,
             SmallChange = 1, LargeChange = System.Math.Max(1, steps / 20),
-            Value = slider(value),
+            Value = toTick(value),
         };
         var box = new System.Windows.Forms.TextBox { TextAlign = System.Windows.Forms.HorizontalAlignment.Right };
         box.Text = Format(value);
@@ -810,13 +810,13 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
         // While updating is set, moving the trackbar from code does not raise a second commit with
         // the tick-rounded value.
         bool updating = false;
-        slider_.ValueChanged += (_, _) =>
+        slider.ValueChanged += (_, _) =>
         {
             if (updating)
             {
                 return;
             }
-            float number = onTick(slider_.Value);
+            float number = fromTick(slider.Value);
             box.Text = Format(number);
             box.Tag = number;
             Commit(row, ShaderValues.Number(number));
@@ -841,7 +841,7 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
             }
             box.Tag = number;
             updating = true;
-            slider_.Value = slider(number);
+            slider.Value = toTick(number);
             updating = false;
             Commit(row, ShaderValues.Number(number));
         }
@@ -885,21 +885,21 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
             box.Tag = number;
             box.Text = Format(number);
             updating = true;
-            slider_.Value = slider(number);
+            slider.Value = toTick(number);
             updating = false;
             Commit(row, ShaderValues.Number(number));
         };
 
         // The Fill slider is added before the Right number box, so the box keeps its fixed width
         // and the slider gets the rest.
-        panel.Controls.Add(slider_);
+        panel.Controls.Add(slider);
         panel.Controls.Add(editor);
         return panel;
     }
 
     /// <summary>Диапазон ползунка: у мягкого — запас с обеих сторон нулевого диапазона, иначе
     /// значение вне диапазона (монументальный масштаб в тысячах при ползунке от нуля до единицы)
-    /// садится не в ручку, а в левый край, и только ручной ввод показывает число (#941).</summary>
+    /// садится не в ручку, а в левый край, и только ручной ввод показывает число.</summary>
     private static (float Min, float Max, bool Whole) SoftRange(ShaderProperty property, float value)
     {
         float min, max;
@@ -908,10 +908,10 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
             min = property.Min;
             max = property.Max;
         }
-        else if (SoftRanges.TryGetValue(property.Name, out var ruled))
+        else if (SoftRanges.TryGetValue(property.Name, out var manual))
         {
             // Ручные границы по имени свойства.
-            (min, max) = ruled;
+            (min, max) = manual;
         }
         else
         {
