@@ -107,7 +107,7 @@ public sealed class ClothesPreviewForm : Form
         // ---- events -----------------------------------------------------------
         resetBtn.Click += (_, _) => { yaw = DefaultYaw; pitch = DefaultPitch; zoom = 1f; panX = panY = 0; Request(true); };
         // Slider 0..30 maps to light 0.0..3.0. The default position of 10 gives 1.0.
-        lightBar.ValueChanged += (_, _) => { light = lightBar.Value / 10f; lightValue.Text = light.ToString("0.0"); Interact(); };
+        lightBar.ValueChanged += (_, _) => { light = lightBar.Value / (float)LightSteps; lightValue.Text = light.ToString("0.0"); Interact(); };
         lightValue.Text = light.ToString("0.0");
         // A highlight toggle is a single change, so it goes straight to the sharp frame.
         highlightBox.CheckedChanged += (_, _) => Request(true);

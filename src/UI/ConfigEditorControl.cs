@@ -547,8 +547,8 @@ public sealed class ConfigEditorControl : UserControl
     void EditEntryJson()
     {
         if (selected == null) return;
-        bool isNew = workspace.Mod == null || selected.Current == null;
-        JToken? edited = JsonDialog.Edit(DisplayKey(selected), selected.Current ?? selected.Base!, isNew);
+        bool readOnly = workspace.Mod == null || selected.Current == null;
+        JToken? edited = JsonDialog.Edit(DisplayKey(selected), selected.Current ?? selected.Base!, readOnly);
         // Cancel is recognised by reference to the sentinel object, not by value.
         if (ReferenceEquals(edited, DialogResults.Cancelled)) return;
         // Both a null result and a non-object JSON value are rejected, and Current is left

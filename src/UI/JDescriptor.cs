@@ -98,10 +98,10 @@ public sealed class JFieldDescriptor : PropertyDescriptor
         // is kept, which means enum values win over config values.
         var known = new SortedSet<string>(StringComparer.OrdinalIgnoreCase);
         if (Hints.EnumValues.TryGetValue(Field.Name, out var enumValues)) known.UnionWith(enumValues);
-        var inFile = Field.RefSource == "Localization" || Field.RefSource == "Sprites";
+        var textOrSprite = Field.RefSource == "Localization" || Field.RefSource == "Sprites";
         // Text keys and picture keys are excluded, and an oversized name list is skipped entirely
         // rather than emptying the whole dropdown.
-        if (Field.RefSource != null && !inFile && Context.Workspace.References.Sources.TryGetValue(Field.RefSource, out var names)
+        if (Field.RefSource != null && !textOrSprite && Context.Workspace.References.Sources.TryGetValue(Field.RefSource, out var names)
             && names.Count <= MaxDropDownValues)
             known.UnionWith(names);
         // When the field's reference names are truncated, the config values are skipped because
@@ -160,8 +160,8 @@ public sealed class JFieldDescriptor : PropertyDescriptor
         {
             // Пустая строка только когда у основы поле и так пустое: `"Bark": ""`, введённое у записи
             // без поля, в конфиге — лишняя строка, для игры равная ее отсутствию.
-            var basePart = owner.Base?[Field.Name];
-            return basePart != null && basePart.Type == JTokenType.String && (string)basePart == ""
+            var baseValue = owner.Base?[Field.Name];
+            return baseValue != null && baseValue.Type == JTokenType.String && (string)baseValue == ""
                 ? new JValue("") : null;
         }
         switch (Field.Kind)

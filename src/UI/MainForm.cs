@@ -105,14 +105,14 @@ public sealed class MainForm : Form
             validateItem, new ToolStripSeparator(), publishItem
         });
 
-        var langMenu = new ToolStripMenuItem("Язык интерфейса / Interface language");
+        var uiLanguageMenu = new ToolStripMenuItem("Язык интерфейса / Interface language");
         foreach (var (code, label) in new[] { (Loc.Russian, "Русский"), (Loc.English, "English") })
         {
             // The mark reflects the running language. It does not move on click, since the change
             // applies after a restart.
             var item = new ToolStripMenuItem(label) { Checked = Loc.Language == code };
             item.Click += (_, _) => SetUiLanguage(code);
-            langMenu.DropDownItems.Add(item);
+            uiLanguageMenu.DropDownItems.Add(item);
         }
 
         var view = new ToolStripMenuItem(Loc.T("Вид"));
@@ -124,7 +124,7 @@ public sealed class MainForm : Form
 
         var help = new ToolStripMenuItem(Loc.T("Справка"));
         help.DropDownItems.Add(Loc.T("Как это работает"), null, (_, _) => ShowHelp());
-        help.DropDownItems.Add(langMenu);
+        help.DropDownItems.Add(uiLanguageMenu);
 
         menu.Items.AddRange(new ToolStripItem[] { file, modMenu, view, help });
 
@@ -576,13 +576,13 @@ public sealed class MainForm : Form
         }
         // The editor is dropped from the cache, but the host is cleared only when it was the one
         // on screen.
-        if (editors.Remove(configName, out var owner) && ReferenceEquals(current, owner))
+        if (editors.Remove(configName, out var editor) && ReferenceEquals(current, editor))
         {
             current = null;
             editorHost.Controls.Clear();
             preview?.Attach(null);
         }
-        owner?.Dispose();
+        editor?.Dispose();
         // Rebuilding the tree collapses all lazy folders again.
         BuildTree();
         UpdateTitle();
@@ -678,8 +678,8 @@ public sealed class MainForm : Form
         // Only a loaded document can have had its identity fields edited in an editor.
         if (workspace?.Mod == null || !workspace.IsLoaded(name)) return;
         ConfigDocument document = workspace.Open(name);
-        if (document.BuildCurrent() is not JObject before) return;
-        string? newName = ClothesTextures.NameAfterIdentityChange(name, before, field, oldValue);
+        if (document.BuildCurrent() is not JObject config) return;
+        string? newName = ClothesTextures.NameAfterIdentityChange(name, config, field, oldValue);
         if (newName == null) return;
         // A game config keeps its name whatever its fields say. Here the edit stays, and only the
         // status bar warns that the name no longer matches.
@@ -696,8 +696,8 @@ public sealed class MainForm : Form
             // If the new name is taken, the changed field is set back on the first entry and the
             // document is marked touched. The editor is then rebuilt, because its grid still shows
             // the value that was just rejected.
-            JObject? root = document.Entries.FirstOrDefault()?.Current;
-            if (root != null) { root[field] = oldValue; document.Touched = true; }
+            JObject? firstEntry = document.Entries.FirstOrDefault()?.Current;
+            if (firstEntry != null) { firstEntry[field] = oldValue; document.Touched = true; }
             RefreshAfterExternalEdit(name);
             return;
         }
@@ -722,13 +722,13 @@ public sealed class MainForm : Form
         workspace!.RenameConfig(oldName, newName);
         // The old editor points at the config under its old name. It is discarded and a new one is
         // made when the new node is selected.
-        if (editors.Remove(oldName, out var owner) && ReferenceEquals(current, owner))
+        if (editors.Remove(oldName, out var editor) && ReferenceEquals(current, editor))
         {
             current = null;
             editorHost.Controls.Clear();
             preview?.Attach(null);
         }
-        owner?.Dispose();
+        editor?.Dispose();
         RebuildTreeAndSelect(newName);
     }
 
@@ -740,12 +740,12 @@ public sealed class MainForm : Form
     internal void TestDelete(string name)
     {
         workspace!.DeleteConfig(name);
-        if (editors.Remove(name, out var owner) && ReferenceEquals(current, owner))
+        if (editors.Remove(name, out var editor) && ReferenceEquals(current, editor))
         {
             current = null;
             editorHost.Controls.Clear();
         }
-        owner?.Dispose();
+        editor?.Dispose();
         BuildTree();
     }
 
@@ -783,8 +783,8 @@ public sealed class MainForm : Form
 
     private void UpdateTitle()
     {
-        string mod = workspace?.Mod != null ? workspace.Mod.Name : Loc.T("мод не открыт");
-        Text = AppTitle + " — " + mod + (workspace?.HasUnsavedChanges ?? false ? " *" : "");
+        string modName = workspace?.Mod != null ? workspace.Mod.Name : Loc.T("мод не открыт");
+        Text = AppTitle + " — " + modName + (workspace?.HasUnsavedChanges ?? false ? " *" : "");
     }
 
     /// <summary>3D-превью одежды: открывается отдельным окном и следит за выбранным конфигом.</summary>
@@ -1009,7 +1009,7 @@ public sealed class MainForm : Form
         // The item keys come from the first entry. Without gender and category, no key can be
         // built.
         JObject? entry = workspace.Open(configName).Entries.FirstOrDefault()?.Current;
-        (string Name, string Description)? keys = entry == null ? null : RedactorItems.Keys(configName, entry);
+        (string SpriteKey, string TextKey)? keys = entry == null ? null : RedactorItems.Keys(configName, entry);
         if (keys == null)
         {
             MessageBox.Show(this,
@@ -1017,7 +1017,7 @@ public sealed class MainForm : Form
                 AppTitle, MessageBoxButtons.OK, MessageBoxIcon.Information);
             return;
         }
-        string key = RedactorItems.Add(workspace, keys.Value.Name, keys.Value.Description, out bool added);
+        string key = RedactorItems.Add(workspace, keys.Value.SpriteKey, keys.Value.TextKey, out bool added);
 
         // Ключ сразу получает текст в текущей локализации мода: текст игры, если он есть,
         // иначе сам ключ. Уже имеющиеся переводы не трогаются.
@@ -1034,13 +1034,13 @@ public sealed class MainForm : Form
         workspace.InvalidateReferences();
 
         // Файл предметов мог быть открыт в редакторе: пересоздаём его по новому содержимому.
-        RefreshAfterExternalEdit("CharacterRedactorItemsLocalizationAndSprites");
+        RefreshAfterExternalEdit(RedactorItems.ConfigName);
         RefreshMarks();
         UpdateTitle();
 
         SetStatus(added
-            ? Loc.F($"В {"CharacterRedactorItemsLocalizationAndSprites"} добавлен предмет {keys.Value.Name}")
-            : Loc.F($"Предмет {keys.Value.Name} уже есть в {"CharacterRedactorItemsLocalizationAndSprites"}"));
+            ? Loc.F($"В {RedactorItems.ConfigName} добавлен предмет {keys.Value.SpriteKey}")
+            : Loc.F($"Предмет {keys.Value.SpriteKey} уже есть в {RedactorItems.ConfigName}"));
 
         LocalizationDialog.Show(this, workspace, key);
         // The texts dialog may have changed mod texts, so the title is refreshed again.

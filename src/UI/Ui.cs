@@ -108,7 +108,7 @@ public static class ConfigNameDialog
         using var form = Ui.Dialog(title, 520, 160);
         form.FormBorderStyle = FormBorderStyle.FixedDialog;
         var text = new Label { Text = label, Left = 12, Top = 12, Width = 496 };
-        var mode = new Label
+        var suffixLabel = new Label
         {
             Text = suffix,
             AutoSize = true,
@@ -118,10 +118,10 @@ public static class ConfigNameDialog
         };
         // The box gives up the suffix label's width. For a 60 px suffix the box is 432 px wide and
         // the suffix starts at 446.
-        var box = new TextBox { Left = 12, Top = 38, Width = 496 - mode.PreferredWidth - 4, Text = value };
-        mode.Left = box.Right + 2;
+        var box = new TextBox { Left = 12, Top = 38, Width = 496 - suffixLabel.PreferredWidth - 4, Text = value };
+        suffixLabel.Left = box.Right + 2;
         var error = new Label { Left = 12, Top = 68, Width = 496, Height = 32, ForeColor = Color.Firebrick };
-        form.Controls.AddRange([text, box, mode, error]);
+        form.Controls.AddRange([text, box, suffixLabel, error]);
         var buttons = Ui.Buttons(form);
         // Buttons was called with OK, so First always finds it.
         var ok = buttons.Controls.OfType<Button>().First(button => button.DialogResult == DialogResult.OK);

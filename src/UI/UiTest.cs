@@ -90,7 +90,7 @@ public static class UiTest
                 timer.Dispose();
             }
 
-            // --- Проверка 1: скриптовый ассет Abilities ---
+            // --- Скриптовый ассет Abilities ---
             var abilities = form.TestOpen("Abilities", "", "AccurateShot");
             Check(abilities.Grid.SelectedObject is JObjectView, "Abilities: запись открылась в таблице");
             var recharge = Prop(abilities, "rechargeDuration");
@@ -107,14 +107,14 @@ public static class UiTest
             abilities.Grid.Refresh();
             Shot("2_abilities_edited");
 
-            // --- Проверка 2: конфиг-массив оружия ---
+            // --- Конфиг-массив оружия ---
             var weapons = form.TestOpen("Modules/WeaponModuleConfig", "", "SniperRifleT1");
             Check((string?)Prop(weapons, "price")?.GetValue(null) == "777", "Weapons: цена из мода = 777");
             Check(((JFieldDescriptor)Prop(weapons, "weaponClass")!).Choices().Contains("DualSubmachine"), "Weapons: полный список классов оружия");
             Prop(weapons, "maxDamage")!.SetValue(null, "1"); // меньше minDamage — должна быть ошибка проверки
             Shot("3_weapons");
 
-            // --- Проверка 3: справочник персонажей и разметка data по разделам ---
+            // --- Справочник персонажей и разметка data по разделам ---
             // Персонаж лежит в группе uniqueCharacters, а не в самом корне
             var shop = form.TestOpen("CharactersShop", "uniqueCharacters", "shamanCharacter");
             Check(shop?.Grid.SelectedObject is JObjectView, "CharactersShop: персонаж из группы uniqueCharacters открылся");
@@ -128,7 +128,7 @@ public static class UiTest
             var rules = form.TestOpen("CharactersShop", "rotationConfigs", "Veteran");
             Check(Prop(rules!, "maxAmount")?.Category == Loc.T("0. Правило ротации"), "CharactersShop: раздел правила ротации");
 
-            // --- Проверка 5: спавн — панель выбора наборов ---
+            // --- Спавн — панель выбора наборов ---
             var spawn = form.TestOpen("AreaSpawnEnemyPowerConfig", "", "basic | 0 | 9 | Daamat");
             Check(spawn?.Grid.SelectedObject is JObjectView, "AreaSpawnEnemyPowerConfig: запись по составному ключу открылась");
             Check(Prop(spawn!, "AreaSpawnPacks")?.Category == Loc.T("2. Наборы врагов на выбор"), "Спавн: разделы правила");
@@ -136,12 +136,12 @@ public static class UiTest
             Check(spawnPanel is not null && spawnPanel.Visible, "Спавн: панель наборов показана");
             Shot("5_spawn");
 
-            // --- Проверка 6: набор врагов ---
+            // --- Набор врагов ---
             var pack = form.TestOpen("AreaSpawnPackConfig", "", "big_0_D_1");
             Check(Prop(pack!, "EnemiesAmountHard")?.Category == Loc.T("2. Добавки по сложности"), "Спавн: разделы набора");
             Shot("5b_spawn_pack");
 
-            // --- Проверка 7: сложные поля, диалоги расширенного редактирования ---
+            // --- Сложные поля, диалоги расширенного редактирования ---
             var scenario = form.TestOpen("Scenarios/Generic_Rescue", "scenariosData", "Start");
             Check(scenario?.Grid.SelectedObject is JObjectView, "Сценарий: блок Start открылся");
             Shot("6_scenario");
@@ -157,7 +157,7 @@ public static class UiTest
             var classes = (JFieldDescriptor)Prop(weapons!, "availableCharacterClass")!;
             ShotDialog("8_list_dialog", () => StringListDialog.Edit(classes.Name, ((JsonText)classes.GetValue(null)!).Token as JArray, classes.Choices(), false));
 
-            // --- Проверка 9: одежда, шейдеры, свойства ---
+            // --- Одежда, шейдеры, свойства ---
             var hat = form.TestOpen("ClothingConfig/ClothesTexturesConfigs/arafatkaHat_Hat_Male", "", "(общие настройки)");
             var clothes = hat!.Clothes;
             Check(clothes is not null && clothes.Visible, "Одежда: панель материалов показана");
@@ -388,7 +388,7 @@ public static class UiTest
             shaderBox.SelectedItem = "HDRP/Lit";
             Application.DoEvents();
 
-            // --- Проверка 9b: панель свойств выбранного варианта шейдера ---
+            // --- Панель свойств выбранного варианта шейдера ---
             var propsPanel = clothes.Properties;
             var propChanges = 0;
             propsPanel.Changed += () => propChanges++;
@@ -519,12 +519,12 @@ public static class UiTest
             Check(uvTiling is not null && uvTiling.Count == 4 && Math.Abs((double)uvTiling[0] - (uvTilingXOriginal + uvTilingDelta)) < 0.02,
                 $"Свойства: компонента вектора меняется перетаскиванием (было {uvTilingXOriginal}, стало {uvTiling?[0]})");
             // колесо мыши над списком-перечислением не меняет выбор
-            var renderingBox = AllControls(RowNamed("Material Type")!).OfType<System.Windows.Forms.ComboBox>().First();
-            var renderingIndex = renderingBox.SelectedIndex;
+            var materialTypeBox = AllControls(RowNamed("Material Type")!).OfType<System.Windows.Forms.ComboBox>().First();
+            var materialTypeIndex = materialTypeBox.SelectedIndex;
             typeof(Control).GetMethod("OnMouseWheel",
                 System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
-                .Invoke(renderingBox, [new System.Windows.Forms.HandledMouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, 5, 5, -120)]);
-            Check(renderingBox.SelectedIndex == renderingIndex, "Свойства: колесо мыши над списком не меняет выбор");
+                .Invoke(materialTypeBox, [new System.Windows.Forms.HandledMouseEventArgs(System.Windows.Forms.MouseButtons.None, 0, 5, 5, -120)]);
+            Check(materialTypeBox.SelectedIndex == materialTypeIndex, "Свойства: колесо мыши над списком не меняет выбор");
             // переопределения у варианта цвета
             shaderBox.SelectedItem = "HDRP/Hair";
             Application.DoEvents();
@@ -564,7 +564,7 @@ public static class UiTest
             shaderBox.SelectedItem = "HDRP/Lit";
             Application.DoEvents();
 
-            // --- Проверка 9c: путь к модели ---
+            // --- Путь к модели ---
             var modelBox = AllControls(clothes).OfType<System.Windows.Forms.TextBox>().First(box => box.Name == "modelBox");
             var originalModel = (string?)hatEntry.Current["sourceFbx"] ?? "";
             Check(originalModel.Length > 0 && modelBox.Text == originalModel && modelBox.ForeColor != System.Drawing.Color.Firebrick,
@@ -580,7 +580,7 @@ public static class UiTest
             Leave(modelBox);
             Check((string?)hatEntry.Current["sourceFbx"] == originalModel, "Модель: прежний путь возвращён");
 
-            // --- Проверка 9g: перетаскивание файла в ячейку ---
+            // --- Перетаскивание файла в ячейку ---
             var dropWorkspace = form.TestWorkspace;
             var dropFolder = System.IO.Path.Combine(modCopy, "Assets", "Drop");
             Directory.CreateDirectory(dropFolder);
@@ -634,7 +634,7 @@ public static class UiTest
                 "Значок: у ненайденной и незаданной текстуры серая заглушка");
             Shot("10g_clothes_thumbnails");
 
-            // --- Проверка 9d: родительские конфиги ---
+            // --- Родительские конфиги ---
             var parentCombo = AllControls(clothes).OfType<System.Windows.Forms.ComboBox>().First(box => box.Name == "parentBox");
             var parentsList = AllControls(clothes).OfType<System.Windows.Forms.ListBox>().First(box => box.Name == "parentsList");
             var parentsBefore = ClothesTextures.GetParents(hatEntry.Current);
@@ -654,7 +654,7 @@ public static class UiTest
                   && !parentsList.Items.Contains(candidate) && parentCombo.Items.Contains(candidate),
                 "Родители: убран, снова доступен в списке");
 
-            // --- Проверка 9e: удаление варианта из середины и с конца ---
+            // --- Удаление варианта из середины и с конца ---
             var rowCountBefore = table.Rows.Count;
             var middle = rowCountBefore - 3;
             var middleColor = ColorAt(middle);
@@ -682,7 +682,7 @@ public static class UiTest
                   && clothes.AutoScrollPosition == scrollOffset,
                 "Удаление варианта: панель свойств показывает выбранную строку, прокрутка панели не сдвинулась");
 
-            // --- Проверка 9f: части тела добавляются по порядку перечисления ---
+            // --- Части тела добавляются по порядку перечисления ---
             partBox.SelectedItem = "Head";
             PanelButton("Добавить часть").PerformClick();
             partBox.SelectedItem = "Back";
@@ -704,7 +704,7 @@ public static class UiTest
                   && (string?)partsList.SelectedItem == "UpperBody",
                 "Части тела: остаётся UpperBody и она выбрана");
 
-            // --- Проверка 9k: несколько родителей добавляются и убираются ---
+            // --- Несколько родителей добавляются и убираются ---
             var parentBoxX = AllControls(clothes).OfType<System.Windows.Forms.ComboBox>().First(box => box.Name == "parentBox");
             var parentsListX = AllControls(clothes).OfType<System.Windows.Forms.ListBox>().First(box => box.Name == "parentsList");
             var threeCandidates = ClothesTextures.ParentCandidates(dropWorkspace, "arafatkaHat_Hat_Male", hatEntry.Current).Take(3).ToList();
@@ -737,20 +737,20 @@ public static class UiTest
             }
 
             var armorPatchCandidates = Candidates("Male", "ArmorPatches");
-            var armorFacingCandidates = Candidates("Female", "ArmorMisc");
+            var armorMiscCandidates = Candidates("Female", "ArmorMisc");
             var clothPatchCandidates = Candidates("Male", "ClothesPatches");
             var hatCandidates = Candidates("Male", "Hat");
             Check(armorPatchCandidates.Count > 0 && armorPatchCandidates.All(name => name.EndsWith("_Armor_Male", StringComparison.OrdinalIgnoreCase)),
                 $"Родители: у нашивок брони только броня ({armorPatchCandidates.Count} шт.)");
-            Check(armorFacingCandidates.Count > 0 && armorFacingCandidates.All(name => name.EndsWith("_Armor_Female", StringComparison.OrdinalIgnoreCase)),
-                $"Родители: у обвесов брони только броня своего пола ({armorFacingCandidates.Count} шт.)");
+            Check(armorMiscCandidates.Count > 0 && armorMiscCandidates.All(name => name.EndsWith("_Armor_Female", StringComparison.OrdinalIgnoreCase)),
+                $"Родители: у обвесов брони только броня своего пола ({armorMiscCandidates.Count} шт.)");
             Check(clothPatchCandidates.Count > 0 && clothPatchCandidates.All(name => name.EndsWith("_UpperBody_Male", StringComparison.OrdinalIgnoreCase)),
                 $"Родители: у нашивок одежды только верх одежды ({clothPatchCandidates.Count} шт.)");
             Check(hatCandidates.Count > armorPatchCandidates.Count && hatCandidates.Any(name => name.EndsWith("_Armor_Male", StringComparison.OrdinalIgnoreCase))
                   && hatCandidates.Any(name => name.EndsWith("_UpperBody_Male", StringComparison.OrdinalIgnoreCase)),
                 "Родители: у головного убора и броня, и одежда");
 
-            // --- Проверка 9h: локализация новых предметов ---
+            // --- Локализация новых предметов ---
             var keys = RedactorItems.Keys("ClothingConfig/ClothesTexturesConfigs/myNewHat_Hat_Male",
                 Newtonsoft.Json.Linq.JObject.Parse("{\"gender\":\"Male\",\"itemCategory\":\"Hat\"}"));
             Check(keys is ("male/Hat/myNewHat", "redactorItem/male/Hat/myNewHat"),
@@ -800,7 +800,7 @@ public static class UiTest
             Check(dropWorkspace.Mod.Localization(dropWorkspace.Language).ContainsKey(itemKey),
                 "Локализация: ключ предмета добавлен в тексты мода");
 
-            // --- Проверка 9: окно превью ---
+            // --- Окно превью ---
             form.TestShowPreview();
             var spawned = form.TestPreview;
             Check(spawned is not null, "Превью: окно открылось");
@@ -858,8 +858,8 @@ public static class UiTest
                 table.CurrentCell = table.Rows[0].Cells["base"];
                 frames = WaitForFrame(frames);
                 var beforeSlider = FrameHash(spawned.LastFrame);
-                var margin = AllControls(RowNamed("Smoothness Remap Min")!).OfType<System.Windows.Forms.TrackBar>().First();
-                margin.Value = margin.Maximum;
+                var smoothnessSlider = AllControls(RowNamed("Smoothness Remap Min")!).OfType<System.Windows.Forms.TrackBar>().First();
+                smoothnessSlider.Value = smoothnessSlider.Maximum;
                 frames = WaitForFrame(frames);
                 Check(FrameHash(spawned.LastFrame) != beforeSlider, "Превью: ползунок свойства в панели меняет кадр");
                 Shot("11_preview_main");
@@ -893,7 +893,7 @@ public static class UiTest
                 Check(form.TestPreview is null, "Превью: окно закрывается");
             }
 
-            // --- Проверка 10: проверка ошибок и сохранение только изменённых полей ---
+            // --- Проверка ошибок и сохранение только изменённых полей ---
             var problems = Validator.Run(form.TestWorkspace, form.TestWorkspace.LoadedDocuments, true);
             Check(problems.Any(p => p.Config == "ClothingConfig/ClothesTexturesConfigs/arafatkaHat_Hat_Male" && p.Message.Contains("mask_new.png")),
                 "Проверка: поймана текстура, которой нет в игре");
@@ -955,8 +955,8 @@ public static class UiTest
                 "Переименование: смена регистра букв меняет имя файла");
 
             // Смена пола и категории в таблице переименовывает конфиг под новый суффикс
-            var hatGender = Newtonsoft.Json.Linq.JObject.Parse("{\"gender\":\"Male\",\"itemCategory\":\"Armor\"}");
-            Check(ClothesTextures.NameAfterIdentityChange("ClothingConfig/ClothesTexturesConfigs/party_Hat_Male", hatGender, "itemCategory", "Hat")
+            var armorEntry = Newtonsoft.Json.Linq.JObject.Parse("{\"gender\":\"Male\",\"itemCategory\":\"Armor\"}");
+            Check(ClothesTextures.NameAfterIdentityChange("ClothingConfig/ClothesTexturesConfigs/party_Hat_Male", armorEntry, "itemCategory", "Hat")
                   == "ClothingConfig/ClothesTexturesConfigs/party_Armor_Male",
                 "Смена категории: party_Hat_Male → party_Armor_Male");
             Check(ClothesTextures.NameAfterIdentityChange("ClothingConfig/ClothesTexturesConfigs/party_Armor_Male",
@@ -976,8 +976,8 @@ public static class UiTest
                 form.RenameForIdentity(config, field, oldValue);
             }
 
-            var afterCategory = "ClothingConfig/ClothesTexturesConfigs/MyNiceHat_Hat_Male";
-            SetIdentityField(afterCategory, "itemCategory", "Armor", "Hat");
+            var originalName = "ClothingConfig/ClothesTexturesConfigs/MyNiceHat_Hat_Male";
+            SetIdentityField(originalName, "itemCategory", "Armor", "Hat");
             var afterCategoryName = "ClothingConfig/ClothesTexturesConfigs/MyNiceHat_Armor_Male";
             Check(File.Exists(Path.Combine(configFolder, "MyNiceHat_Armor_Male.json"))
                   && !File.Exists(Path.Combine(configFolder, "MyNiceHat_Hat_Male.json"))

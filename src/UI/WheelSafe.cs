@@ -30,14 +30,14 @@ static class WheelScroll
         // itself, even when nothing scrolls.
         if (e is HandledMouseEventArgs h) h.Handled = true;
 
-        var p = target;
-        for (var c = from.Parent; p == null && c != null; c = c.Parent)
-            if (c is ScrollableControl s && s.AutoScroll) p = s;
-        if (p?.VerticalScroll?.Visible != true) return;
+        var scroller = target;
+        for (var c = from.Parent; scroller == null && c != null; c = c.Parent)
+            if (c is ScrollableControl s && s.AutoScroll) scroller = s;
+        if (scroller?.VerticalScroll?.Visible != true) return;
 
-        var pos = p.AutoScrollPosition;
+        var pos = scroller.AutoScrollPosition;
         // AutoScrollPosition reads back negated but is set positive. At 200 px down it reads
         // (0,-200); a wheel-up Delta of 120 sets (0,80).
-        p.AutoScrollPosition = new Point(-pos.X, -pos.Y - e.Delta);
+        scroller.AutoScrollPosition = new Point(-pos.X, -pos.Y - e.Delta);
     }
 }
