@@ -108,7 +108,7 @@ namespace WarhoundsModEditor
             public string[] Split(char separator, StringSplitOptions options)
             {
                 var parts = text.Split([separator], options & StringSplitOptions.RemoveEmptyEntries);
-                if ((options & (StringSplitOptions)2) == 0) return parts;
+                if ((options & StringSplitOptions.TrimEntries) == 0) return parts;
                 var trimmed = parts.Select(p => p.Trim());
                 return (options & StringSplitOptions.RemoveEmptyEntries) != 0 ? trimmed.Where(p => p.Length > 0).ToArray() : trimmed.ToArray();
             }

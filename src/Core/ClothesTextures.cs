@@ -307,22 +307,22 @@ return materialParts?.Select(token => token.Type == JTokenType.String ? (string)
 /// </summary>
 public static void SetBodyParts(JObject config, int material, IEnumerable<string> parts)
 {
-if (config[PaintableMesh] is not JArray all)
+if (config[PaintableMesh] is not JArray meshes)
 {
-all = new JArray();
-config[PaintableMesh] = all;
+meshes = new JArray();
+config[PaintableMesh] = meshes;
 }
 // Pads to cover both the target index and every existing material, so paintableMesh stays aligned.
 // Example: 3 materials, setting material 0 on a missing array gives three lists, two of them
 // empty.
-while (all.Count <= System.Math.Max(material, MaterialCount(config) - 1))
-all.Add(new JArray());
+while (meshes.Count <= System.Math.Max(material, MaterialCount(config) - 1))
+meshes.Add(new JArray());
 // Order follows BodyParts, and unknown names go last in ordinal order. Distinct is case-sensitive,
 // so "head" and "Head" both stay.
 var ordered = parts.Distinct()
 .OrderBy(part => { int index = System.Array.IndexOf(BodyParts, part); return index >= 0 ? index : int.MaxValue; })
 .ThenBy(part => part, System.StringComparer.Ordinal);
-all[material] = new JArray(ordered.Select(part => new JValue(part)));
+meshes[material] = new JArray(ordered.Select(part => new JValue(part)));
 }
 /// <summary>Adds a material: it continues the previous one in every array of the config.</summary>
 public static int AddMaterial(JObject config)

@@ -50,9 +50,9 @@ public static class ConfigMerger
 
         // Root arrays merge by key only for files in RootArrayKeys. Otherwise the check below
         // makes the patch replace the array whole.
-        if (target is JArray array && patch is JArray items && RootArrayKeys.TryGetValue(configName, out var keyField))
+        if (target is JArray targetArray && patch is JArray patchArray && RootArrayKeys.TryGetValue(configName, out var keyField))
         {
-            MergeArray(array, items, keyField, arrayKeys);
+            MergeArray(targetArray, patchArray, keyField, arrayKeys);
             return target;
         }
 

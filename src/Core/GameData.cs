@@ -106,8 +106,8 @@ public sealed class GameData
             {
                 ClothesTextures.CollectTexturePaths(token, clothesTexturePaths);
                 // Only a string sourceFbx is recorded.
-                if (token is JObject root && root["sourceFbx"]?.Type == JTokenType.String)
-                    clothesModelPaths.Add((string)root["sourceFbx"]!);
+                if (token is JObject root && root[ClothesTextures.SourceFbx]?.Type == JTokenType.String)
+                    clothesModelPaths.Add((string)root[ClothesTextures.SourceFbx]!);
             }
         }
     }

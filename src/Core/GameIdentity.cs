@@ -48,7 +48,7 @@ public static class GameIdentity
                 return ByProductName(ReadProductName(settingsFile));
         }
 
-        var localizations = Path.Combine(streamingAssetsRoot, "Localizations");
+        var localizations = Path.Combine(streamingAssetsRoot, GameData.LocalizationsFolder);
         var hasRussian = File.Exists(Path.Combine(localizations, "Russian"));
         var hasEnglish = File.Exists(Path.Combine(localizations, "English"));
         // Only one of the two files being present decides; both or neither give null.

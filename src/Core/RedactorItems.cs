@@ -27,7 +27,7 @@ public static class RedactorItems
         var gender = (config["gender"]?.ToString() ?? "").ToLowerInvariant();
         var category = config["itemCategory"]?.ToString() ?? "";
         if (gender is not ("male" or "female") || !Categories.Contains(category)) return null;
-        var name = ClothesTextures.SplitName(ClothesTextures.ShortName(configName), config).Item1;
+        var name = ClothesTextures.SplitName(ClothesTextures.ShortName(configName), config).Prefix;
         // Both keys share the gender/category/name path, and the text key adds the prefix.
         // Example: male, Hat, name Helmet gives "male/Hat/Helmet" and
         // "redactorItem/male/Hat/Helmet".

@@ -169,7 +169,7 @@ namespace WarhoundsModEditor.Core
             // Merging the patch over the game config must reproduce exactly what the document
             // holds now.
             bool rebuilt = JToken.DeepEquals(patch == null ? gameBase : ConfigMerger.Merge(document.Name, gameBase.DeepClone(), patch), document.BuildCurrent());
-            bool variantOnly = patch is JObject onlyMaterials && onlyMaterials.Count == 1 && onlyMaterials.ContainsKey("materials");
+            bool variantOnly = patch is JObject patchObject && patchObject.Count == 1 && patchObject.ContainsKey("materials");
             var pairsAfter = ClothesTextures.Variants(entry.Current, 0);
             bool variantKeptInPlace = pairsAfter.Count == before.Count
                 && pairsAfter.Any(variant => variant.Tier == newTier && variant.Color == newColor + 1)
