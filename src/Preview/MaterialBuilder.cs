@@ -20,7 +20,7 @@ public sealed class RenderMaterial
     public float DefaultSmoothness = 0.5f;
     public float DefaultMetallic;
     public float NormalScale = 1f;
-    public Vector3 Emissive3;
+    public Vector3 EmissiveColor;
     public TextureData? Base, Mask, Normal, Emissive, Smoothness;
     public Vector3 SpecularColor = Vector3.One;
     public float Specular = 0.5f;
@@ -177,14 +177,14 @@ public static class MaterialBuilder
             var weight = bag.Float("_EmissiveIntensityUnit", 0f) >= 0.5f
                 ? MathF.Pow(2f, intensity) * 12.5f
                 : intensity;
-            m.Emissive3 = new Vector3(Srgb.ToLinear(ldr.X), Srgb.ToLinear(ldr.Y), Srgb.ToLinear(ldr.Z)) * (weight / 200f);
+            m.EmissiveColor = new Vector3(Srgb.ToLinear(ldr.X), Srgb.ToLinear(ldr.Y), Srgb.ToLinear(ldr.Z)) * (weight / 200f);
         }
         else
         {
             var e = bag.Vector("_EmissiveColor", Vector4.Zero);
             // This colour is used without sRGB conversion and scaled by 0.2, so (5,5,5) becomes
             // (1,1,1).
-            m.Emissive3 = new Vector3(e.X, e.Y, e.Z) * 0.2f;
+            m.EmissiveColor = new Vector3(e.X, e.Y, e.Z) * 0.2f;
         }
 
         m.BaseLodOffset = LodOffset(m.Base, m.BaseSt);

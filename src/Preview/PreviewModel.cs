@@ -1,7 +1,6 @@
 using System.Numerics;
 using Assimp;
 using WarhoundsModEditor.Core;
-using PostProcessSteps = Assimp.PostProcessSteps;
 
 namespace WarhoundsModEditor.Preview;
 
@@ -59,7 +58,7 @@ public sealed class PreviewModel
         // describes the whole model.
         var hasTangents = true;
 
-        const float degenerateArea = 1e-10f;
+        const float degenerateCrossLengthSquared = 1e-10f;
 
         foreach (var mesh in scene.Meshes)
         {
@@ -129,7 +128,7 @@ public sealed class PreviewModel
             var p2 = model.Positions[model.Indices[t * 3 + 2]];
             // The squared cross length is (2·area)², so triangles with an area under 5e-6 are
             // skipped.
-            if (Vector3.Cross(p1 - p0, p2 - p0).LengthSquared() < degenerateArea) continue;
+            if (Vector3.Cross(p1 - p0, p2 - p0).LengthSquared() < degenerateCrossLengthSquared) continue;
             bMin = Vector3.Min(bMin, Vector3.Min(p0, Vector3.Min(p1, p2)));
             bMax = Vector3.Max(bMax, Vector3.Max(p0, Vector3.Max(p1, p2)));
         }

@@ -417,9 +417,9 @@ public sealed class SoftwareRenderer
         Vector3 shaded = direct * ao + ambient + specularDirect + specularAmbient;
         // Emission is skipped entirely when the colour is zero, and the map only scales that
         // colour.
-        if (material.Emissive3 != Vector3.Zero)
+        if (material.EmissiveColor != Vector3.Zero)
         {
-            var emissive = material.Emissive3;
+            var emissive = material.EmissiveColor;
             if (material.Emissive != null)
             {
                 float emissiveU = uv.X * material.EmissiveSt.X + material.EmissiveSt.Z, emissiveV = uv.Y * material.EmissiveSt.Y + material.EmissiveSt.W;

@@ -148,19 +148,19 @@ public sealed class TextureStore(AssetResolver resolver)
         {
             if (ext is ".tga" or ".psd")
             {
-                int tw, th;
-                byte[] trgba;
-                if (!(ext == ".tga" ? TryDecodeTga(bytes, out tw, out th, out trgba) : TryDecodePsd(bytes, out tw, out th, out trgba)))
+                int width, height;
+                byte[] rgba;
+                if (!(ext == ".tga" ? TryDecodeTga(bytes, out width, out height, out rgba) : TryDecodePsd(bytes, out width, out height, out rgba)))
                     return null;
-                source = new Bitmap(tw, th, PixelFormat.Format32bppArgb);
-                BitmapData data = source.LockBits(new Rectangle(0, 0, tw, th), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                source = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+                BitmapData data = source.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
                 try
                 {
-                    byte[] bgra = new byte[tw * th * 4];
-                    for (int i = 0; i < tw * th; i++)
+                    byte[] bgra = new byte[width * height * 4];
+                    for (int i = 0; i < width * height; i++)
                     {
-                        bgra[i * 4] = trgba[i * 4 + 2]; bgra[i * 4 + 1] = trgba[i * 4 + 1];
-                        bgra[i * 4 + 2] = trgba[i * 4]; bgra[i * 4 + 3] = trgba[i * 4 + 3];
+                        bgra[i * 4] = rgba[i * 4 + 2]; bgra[i * 4 + 1] = rgba[i * 4 + 1];
+                        bgra[i * 4 + 2] = rgba[i * 4]; bgra[i * 4 + 3] = rgba[i * 4 + 3];
                     }
                     Marshal.Copy(bgra, 0, data.Scan0, bgra.Length);
                 }
@@ -330,7 +330,7 @@ public sealed class TextureStore(AssetResolver resolver)
         }
         else if (compression == 1)
         {
-            long counts = offset; offset += (long)height * channels * 2;
+            long countTableOffset = offset; offset += (long)height * channels * 2;
             if (offset > data.Length) return false;
             for (int i = 0; i < used; i++) planes[i] = new byte[planeLength];
             for (int channel = 0; channel < channels; channel++)
@@ -338,7 +338,7 @@ public sealed class TextureStore(AssetResolver resolver)
             {
                 // The count table holds one 2-byte length per row: all rows of channel 0 first,
                 // then channel 1, and so on.
-                int packed = ReadU16((int)(counts + ((long)channel * height + y) * 2));
+                int packed = ReadU16((int)(countTableOffset + ((long)channel * height + y) * 2));
                 if (offset + packed > data.Length) return false;
                 long end = offset + packed;
                 // Channels past used are skipped by their byte count without being decoded.

@@ -262,10 +262,9 @@ public sealed class RigDefinition
 
     public string ToJson()
     {
-        var invariant = CultureInfo.InvariantCulture;
         // Rounds to five decimals and formats invariantly, so 1.234567 is written as 1.23457 and
         // whole numbers carry no trailing zeros.
-        string Vector(double[] v) => "[" + string.Join(", ", v.Select(x => Math.Round(x, 5).ToString("0.#####", invariant))) + "]";
+        string Vector(double[] v) => "[" + string.Join(", ", v.Select(x => Math.Round(x, 5).ToString("0.#####", CultureInfo.InvariantCulture))) + "]";
         var text = new StringBuilder();
         text.AppendLine("{");
         // JsonConvert.ToString adds the quotes and the escapes, so names with quotes or
