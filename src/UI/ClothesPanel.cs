@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.Linq;
 using System.Windows.Forms;
 using Newtonsoft.Json.Linq;
@@ -560,10 +559,10 @@ public sealed class ClothesPanel : UserControl
             bool selected = (e.State & DataGridViewElementStates.Selected) != 0;
             // Math.Max keeps the text rectangle at least 1 pixel wide in a column narrower than
             // the thumbnail.
-            Rectangle text = new(picture.Right + S(6), e.CellBounds.Y, Math.Max(1, e.CellBounds.Right - picture.Right - S(10)), e.CellBounds.Height);
+            Rectangle textBounds = new(picture.Right + S(6), e.CellBounds.Y, Math.Max(1, e.CellBounds.Right - picture.Right - S(10)), e.CellBounds.Height);
             Font font = e.CellStyle.Font;
             TextFormatFlags flags = TextFormatFlags.Left | TextFormatFlags.VerticalCenter | TextFormatFlags.SingleLine | TextFormatFlags.NoPrefix | TextFormatFlags.EndEllipsis | TextFormatFlags.NoPadding;
-            TextRenderer.DrawText(graphics, FitPath(path, font, text.Width), font, text, selected ? e.CellStyle.SelectionForeColor : e.CellStyle.ForeColor, flags);
+            TextRenderer.DrawText(graphics, FitPath(path, font, textBounds.Width), font, textBounds, selected ? e.CellStyle.SelectionForeColor : e.CellStyle.ForeColor, flags);
         }
         e.Handled = true;
     }

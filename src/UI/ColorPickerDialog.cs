@@ -40,17 +40,17 @@ internal sealed class ColorPickerDialog : Form
         field = new SaturationValueField { Left = 12, Top = 12, Size = new Size(FieldSize, FieldSize) };
         bar = new HueBar { Left = 240, Top = 12, Size = new Size(BarWidth, FieldSize) };
 
-        var fieldRight = bar.Right + 16;
-        oldSwatch = Swatch(fieldRight, 12, initial);
-        newSwatch = Swatch(fieldRight + 75, 12, initial);
-        Controls.Add(Caption(Loc.T("Было"), fieldRight, 46));
-        Controls.Add(Caption(Loc.T("Стало"), fieldRight + 75, 46));
+        var columnLeft = bar.Right + 16;
+        oldSwatch = Swatch(columnLeft, 12, initial);
+        newSwatch = Swatch(columnLeft + 75, 12, initial);
+        Controls.Add(Caption(Loc.T("Было"), columnLeft, 46));
+        Controls.Add(Caption(Loc.T("Стало"), columnLeft + 75, 46));
 
         int boxTop = 76;
-        redBox = ChannelBox("R", fieldRight, boxTop);
-        greenBox = ChannelBox("G", fieldRight, boxTop + 30);
-        blueBox = ChannelBox("B", fieldRight, boxTop + 60);
-        hexBox = ChannelBox("#", fieldRight, boxTop + 90);
+        redBox = ChannelBox("R", columnLeft, boxTop);
+        greenBox = ChannelBox("G", columnLeft, boxTop + 30);
+        blueBox = ChannelBox("B", columnLeft, boxTop + 60);
+        hexBox = ChannelBox("#", columnLeft, boxTop + 90);
         hexBox.MaxLength = 7;
 
         var ok = new Button { Text = Loc.T("ОК"), DialogResult = DialogResult.OK, Width = 80 };

@@ -104,7 +104,7 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
 
     private Newtonsoft.Json.Linq.JObject? set;
     private Newtonsoft.Json.Linq.JObject? gameSet;
-    private Newtonsoft.Json.Linq.JObject? baseValues;
+    private Newtonsoft.Json.Linq.JObject? defaultProperties;
     private ShaderDefinition? shader;
     private string shaderName = "";
     private bool isDefault;
@@ -262,12 +262,12 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
     /// <param name="defaultRow">Строка шейдера по умолчанию: в конфиг всё равно ничего не попадёт,
     /// пока вы сами не зададите значение.</param>
     public void ShowSet(Newtonsoft.Json.Linq.JObject valueSet, Newtonsoft.Json.Linq.JObject? gameValues,
-        Newtonsoft.Json.Linq.JObject? baseProperties, string shader, bool defaultRow, string caption,
+        Newtonsoft.Json.Linq.JObject? defaultProperties, string shader, bool defaultRow, string caption,
         bool editable, System.Func<System.Windows.Forms.AutoCompleteStringCollection>? paths)
     {
         set = valueSet;
         gameSet = gameValues;
-        baseValues = baseProperties;
+        this.defaultProperties = defaultProperties;
         // An empty shader name falls back to ClothesTextures.DefaultShader. A null catalogue
         // result sends Rebuild into the unknown-shader branch.
         shaderName = shader.Length == 0 ? ClothesTextures.DefaultShader : shader;
@@ -678,9 +678,9 @@ public sealed class ShaderPropertiesPanel : System.Windows.Forms.UserControl
             return;
         }
         var property = item.Property;
-        // The base value is cloned so that the base object and this set do not share one token.
-        // Without a base value each kind gets its own starting value.
-        var value = ShaderValues.Get(baseValues, property)?.DeepClone()
+        // The default set's value is cloned so that the default set and this set do not share one
+        // token. Without a default value each kind gets its own starting value.
+        var value = ShaderValues.Get(defaultProperties, property)?.DeepClone()
             ?? (property.Kind switch
             {
                 ShaderPropertyKind.Texture => Newtonsoft.Json.Linq.JValue.CreateNull(),
