@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Newtonsoft.Json;
+using WarhoundsModEditor.Core;
 
 namespace WarhoundsModEditor.UI;
 
@@ -11,7 +12,7 @@ public sealed class AppSettings
     /// </summary>
     public string GameRoot = "";
     public string LastMod = "";
-    public string Language = "English";
+    public string Language = GameData.DefaultLanguage;
     public string UiLanguage = "";   // язык интерфейса редактора ("" — язык системы)
     public string GameChoice = "";
 

@@ -252,7 +252,7 @@ public sealed class ConfigEditorControl : UserControl
     {
         string key = entry.IsGeneral ? Loc.T("(общие настройки)") : entry.Key;
         // Spawn rules are listed by their rule title instead of the key.
-        if (document.Name == "AreaSpawnEnemyPowerConfig"
+        if (document.Name == Hints.SpawnPower
             && (entry.Current ?? entry.Base) is { } rule)
             key = SpawnPanel.RuleTitle(rule);
         else if (document.Shape == ConfigShape.KeyedArray && entry.Current != null)

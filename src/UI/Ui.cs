@@ -340,7 +340,7 @@ public static class ObjectListDialog
         {
             list.BeginUpdate();
             list.Items.Clear();
-            for (var i = 0; i < items.Count; i++) list.Items.Add(summary(items[i], i));
+            for (var i = 0; i < items.Count; i++) list.Items.Add(Summary(items[i], i));
             list.EndUpdate();
             // Clamp keeps the request in range. For example, removing index 2 of 3 calls
             // refresh(2), which selects 1.
@@ -354,7 +354,7 @@ public static class ObjectListDialog
         {
             var i = list.SelectedIndex;
             // The grid edits the JObject in place, so only the row label needs redrawing.
-            if (i >= 0) list.Items[i] = summary(items[i], i);
+            if (i >= 0) list.Items[i] = Summary(items[i], i);
         };
         list.SelectedIndexChanged += (_, _) =>
         {
@@ -422,7 +422,7 @@ public static class ObjectListDialog
     /// One-based index plus the first string or integer property. For example, {"id":7,"name":"x"}
     /// at index 0 gives "1. 7", and an object without one gives "1. {…}".
     /// </summary>
-    internal static string summary(JToken item, int index)
+    internal static string Summary(JToken item, int index)
     {
         if (item is not JObject value) return $"{index + 1}. {new JsonText(item)}";
         var first = value.Properties().FirstOrDefault(p => p.Value.Type is JTokenType.String or JTokenType.Integer);

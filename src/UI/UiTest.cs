@@ -705,28 +705,26 @@ public static class UiTest
                 "Части тела: остаётся UpperBody и она выбрана");
 
             // --- Несколько родителей добавляются и убираются ---
-            var parentBoxX = AllControls(clothes).OfType<System.Windows.Forms.ComboBox>().First(box => box.Name == "parentBox");
-            var parentsListX = AllControls(clothes).OfType<System.Windows.Forms.ListBox>().First(box => box.Name == "parentsList");
             var threeCandidates = ClothesTextures.ParentCandidates(dropWorkspace, "arafatkaHat_Hat_Male", hatEntry.Current).Take(3).ToList();
-            var parentsBefore2 = ClothesTextures.GetParents(hatEntry.Current);
+            var parentsBeforeThree = ClothesTextures.GetParents(hatEntry.Current);
             foreach (var name in threeCandidates)
             {
-                parentBoxX.Text = name;
+                parentCombo.Text = name;
                 AllControls(clothes).OfType<System.Windows.Forms.Button>().First(button => button.Name == "parentAdd").PerformClick();
             }
             Check(threeCandidates.Count == 3
-                  && parentsListX.Items.Cast<string>().Skip(parentsBefore2.Count).SequenceEqual(threeCandidates),
+                  && parentsList.Items.Cast<string>().Skip(parentsBeforeThree.Count).SequenceEqual(threeCandidates),
                 "Родители: три добавлены по порядку");
-            parentsListX.SelectedItem = threeCandidates[0];
+            parentsList.SelectedItem = threeCandidates[0];
             AllControls(clothes).OfType<System.Windows.Forms.Button>().First(button => button.Name == "parentRemove").PerformClick();
-            Check((string?)parentsListX.SelectedItem == threeCandidates[1], "Родители: после удаления выбран следующий");
-            parentsListX.SelectedItem = threeCandidates[2];
+            Check((string?)parentsList.SelectedItem == threeCandidates[1], "Родители: после удаления выбран следующий");
+            parentsList.SelectedItem = threeCandidates[2];
             AllControls(clothes).OfType<System.Windows.Forms.Button>().First(button => button.Name == "parentRemove").PerformClick();
-            Check((string?)parentsListX.SelectedItem == threeCandidates[1], "Родители: убран последний, выбран предыдущий");
+            Check((string?)parentsList.SelectedItem == threeCandidates[1], "Родители: убран последний, выбран предыдущий");
             // вернуть исходное состояние
-            parentsListX.SelectedItem = threeCandidates[1];
+            parentsList.SelectedItem = threeCandidates[1];
             AllControls(clothes).OfType<System.Windows.Forms.Button>().First(button => button.Name == "parentRemove").PerformClick();
-            Check(ClothesTextures.GetParents(hatEntry.Current).SequenceEqual(parentsBefore2),
+            Check(ClothesTextures.GetParents(hatEntry.Current).SequenceEqual(parentsBeforeThree),
                 "Родители: после удаления всех добавленных список прежний");
 
             // кандидаты в родители по полу и категории
@@ -754,7 +752,7 @@ public static class UiTest
             var keys = RedactorItems.Keys("ClothingConfig/ClothesTexturesConfigs/myNewHat_Hat_Male",
                 Newtonsoft.Json.Linq.JObject.Parse("{\"gender\":\"Male\",\"itemCategory\":\"Hat\"}"));
             Check(keys is ("male/Hat/myNewHat", "redactorItem/male/Hat/myNewHat"),
-                $"Локализация: ключи предмета ({keys?.Item1} / {keys?.Item2})");
+                $"Локализация: ключи предмета ({keys?.SpriteKey} / {keys?.TextKey})");
             Check(RedactorItems.Keys("ClothingConfig/ClothesTexturesConfigs/x_Armor_Female",
                        Newtonsoft.Json.Linq.JObject.Parse("{\"gender\":\"Female\",\"itemCategory\":\"Armor\"}"))
                    is ("female/Armor/x", "redactorItem/female/Armor/x"), "");
@@ -762,12 +760,12 @@ public static class UiTest
                        Newtonsoft.Json.Linq.JObject.Parse("{\"gender\":\"\",\"itemCategory\":\"Hat\"}")) is null,
                 "Локализация: без пола ключей нет");
             // новый предмет добавляется один раз, повторное добавление его не меняет
-            var addedKey = RedactorItems.Add(dropWorkspace, keys!.Value.Item1, keys.Value.Item2, out var added);
-            Check(added && addedKey == keys.Value.Item2
-                  && RedactorItems.Existing(dropWorkspace, keys.Value.Item1) == keys.Value.Item2,
+            var addedKey = RedactorItems.Add(dropWorkspace, keys!.Value.SpriteKey, keys.Value.TextKey, out var added);
+            Check(added && addedKey == keys.Value.TextKey
+                  && RedactorItems.Existing(dropWorkspace, keys.Value.SpriteKey) == keys.Value.TextKey,
                 "Локализация: новый предмет добавлен в localization");
-            RedactorItems.Add(dropWorkspace, keys.Value.Item1, "redactorItem/other", out var addedAgain);
-            Check(!addedAgain && RedactorItems.Existing(dropWorkspace, keys.Value.Item1) == keys.Value.Item2,
+            RedactorItems.Add(dropWorkspace, keys.Value.SpriteKey, "redactorItem/other", out var addedAgain);
+            Check(!addedAgain && RedactorItems.Existing(dropWorkspace, keys.Value.SpriteKey) == keys.Value.TextKey,
                 "Локализация: повторно предмет не добавляется и не меняется");
             // пометки изменённых конфигов в дереве не должны копить объекты GDI
             form.TestRefreshMarks();
@@ -782,14 +780,14 @@ public static class UiTest
             localizationTimer.Tick += (_, _) =>
             {
                 localizationTimer.Stop();
-                var editor = Application.OpenForms.Cast<Form>().LastOrDefault(dialog =>
+                var textsDialog = Application.OpenForms.Cast<Form>().LastOrDefault(dialog =>
                     dialog != form && dialog.Modal);
-                var grid = editor is null ? null : AllControls(editor).OfType<System.Windows.Forms.DataGridView>().FirstOrDefault();
-                if (editor is null || grid is null) { return; }
+                var grid = textsDialog is null ? null : AllControls(textsDialog).OfType<System.Windows.Forms.DataGridView>().FirstOrDefault();
+                if (textsDialog is null || grid is null) { return; }
                 selectedKey = grid.CurrentRow?.Cells[0].Value as string;
                 selectedEditing = grid.IsCurrentCellInEditMode
                                   && grid.CurrentCell?.ColumnIndex == 1;
-                editor.DialogResult = DialogResult.Cancel;
+                textsDialog.DialogResult = DialogResult.Cancel;
             };
             localizationTimer.Start();
             form.AddItemLocalization("ClothingConfig/ClothesTexturesConfigs/arafatkaHat_Hat_Male");
@@ -802,23 +800,23 @@ public static class UiTest
 
             // --- Окно превью ---
             form.TestShowPreview();
-            var spawned = form.TestPreview;
-            Check(spawned is not null, "Превью: окно открылось");
-            if (spawned is not null)
+            var previewWindow = form.TestPreview;
+            Check(previewWindow is not null, "Превью: окно открылось");
+            if (previewWindow is not null)
             {
                 // ждёт новых кадров после указанного, пока кадры не перестанут меняться (2,5 с: под Mono кадр рисуется до 2 с)
                 int WaitForFrame(int after)
                 {
                     var watch = System.Diagnostics.Stopwatch.StartNew();
                     var lastChange = watch.ElapsedMilliseconds;
-                    var count = spawned.FrameCount;
+                    var count = previewWindow.FrameCount;
                     while (watch.ElapsedMilliseconds < 30000 && (count <= after || watch.ElapsedMilliseconds - lastChange < 2500))
                     {
                         Application.DoEvents();
                         Thread.Sleep(15);
-                        if (spawned.FrameCount != count)
+                        if (previewWindow.FrameCount != count)
                         {
-                            count = spawned.FrameCount;
+                            count = previewWindow.FrameCount;
                             lastChange = watch.ElapsedMilliseconds;
                         }
                     }
@@ -826,25 +824,25 @@ public static class UiTest
                 }
 
                 var frames = WaitForFrame(0);
-                var first = spawned.LastFrame;
+                var first = previewWindow.LastFrame;
                 // фон окна серый; пиксели, заметно отличные от него, — изображение модели
                 var shaded = first?.Pixels?.Count(p =>
                     Math.Abs((p >> 16 & 0xff) - 48) > 3 || Math.Abs((p >> 8 & 0xff) - 48) > 3 || Math.Abs((p & 0xff) - 48) > 3) ?? 0;
                 Check((first?.Pixels is not null) && shaded > 3000, $"Превью: модель нарисована (закрашено {shaded} пикселей, {first?.Message})");
-                Check(spawned.Text.Contains("arafatkaHat_Hat_Male"), "Превью: в заголовке имя конфига");
+                Check(previewWindow.Text.Contains("arafatkaHat_Hat_Male"), "Превью: в заголовке имя конфига");
                 // выбранный вариант показан подменой
                 table.CurrentCell = table.Rows[2].Cells["base"];
                 frames = WaitForFrame(frames);
-                Check(spawned.LastFrame?.Message.Contains("003") == true, "Превью: выбранный вариант показан как подмена (" + spawned.LastFrame?.Message + ")");
-                var beforeTexture = FrameHash(spawned.LastFrame);
+                Check(previewWindow.LastFrame?.Message.Contains("003") == true, "Превью: выбранный вариант показан как подмена (" + previewWindow.LastFrame?.Message + ")");
+                var beforeTexture = FrameHash(previewWindow.LastFrame);
                 table.Rows[2].Cells["base"].Value = (string)table.Rows[5].Cells["base"].Value!;
                 clothes.Commit(2, table.Columns["base"]!.Index);
                 frames = WaitForFrame(frames);
-                var afterTexture = FrameHash(spawned.LastFrame);
+                var afterTexture = FrameHash(previewWindow.LastFrame);
                 Check(afterTexture != beforeTexture, "Превью: смена текстуры меняет кадр");
                 shaderBox.SelectedItem = "HDRP/Hair";
                 frames = WaitForFrame(frames);
-                var afterShader = FrameHash(spawned.LastFrame);
+                var afterShader = FrameHash(previewWindow.LastFrame);
                 Check(afterShader != afterTexture, "Превью: смена шейдера меняет кадр");
                 // свойства набора тоже входят в подмену
                 var appliedSet = ClothesTextures.FindSet(hatEntry.Current, 0, "00", "003")!;
@@ -852,20 +850,20 @@ public static class UiTest
                     "{\"colors\":{\"_BaseColor\":[0.1,0.9,0.1,1]}}");
                 shaderBox.SelectedItem = "HDRP/Lit";
                 frames = WaitForFrame(frames);
-                var afterProperties = FrameHash(spawned.LastFrame);
+                var afterProperties = FrameHash(previewWindow.LastFrame);
                 Check(afterProperties != afterTexture && afterProperties != afterShader, "Превью: цвет из свойств подмены меняет кадр");
                 // ползунок свойства в панели пересобирает превью
                 table.CurrentCell = table.Rows[0].Cells["base"];
                 frames = WaitForFrame(frames);
-                var beforeSlider = FrameHash(spawned.LastFrame);
+                var beforeSlider = FrameHash(previewWindow.LastFrame);
                 var smoothnessSlider = AllControls(RowNamed("Smoothness Remap Min")!).OfType<System.Windows.Forms.TrackBar>().First();
                 smoothnessSlider.Value = smoothnessSlider.Maximum;
                 frames = WaitForFrame(frames);
-                Check(FrameHash(spawned.LastFrame) != beforeSlider, "Превью: ползунок свойства в панели меняет кадр");
+                Check(FrameHash(previewWindow.LastFrame) != beforeSlider, "Превью: ползунок свойства в панели меняет кадр");
                 Shot("11_preview_main");
-                Capture(spawned, Path.Combine(outFolder, "12_preview_window.png"));
-                var rendered = FrameHash(spawned.LastFrame);
-                var view = spawned.View;
+                Capture(previewWindow, Path.Combine(outFolder, "12_preview_window.png"));
+                var rendered = FrameHash(previewWindow.LastFrame);
+                var view = previewWindow.View;
                 // вращение левой кнопкой мыши (обработчики защищённые, вызываются через отражение)
                 typeof(PreviewView).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                     .Invoke(view, [new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, 10, 10, 0)]);
@@ -874,9 +872,9 @@ public static class UiTest
                 typeof(PreviewView).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                     .Invoke(view, [new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Left, 1, 90, 30, 0)]);
                 frames = WaitForFrame(frames);
-                Check(FrameHash(spawned.LastFrame) != rendered, "Превью: вращение мышью меняет кадр");
+                Check(FrameHash(previewWindow.LastFrame) != rendered, "Превью: вращение мышью меняет кадр");
                 // перемещение средней кнопкой
-                var beforeMove = FrameHash(spawned.LastFrame);
+                var beforeMove = FrameHash(previewWindow.LastFrame);
                 typeof(PreviewView).GetMethod("OnMouseDown", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                     .Invoke(view, [new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Middle, 1, 10, 10, 0)]);
                 typeof(PreviewView).GetMethod("OnMouseMove", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
@@ -884,11 +882,11 @@ public static class UiTest
                 typeof(PreviewView).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)!
                     .Invoke(view, [new System.Windows.Forms.MouseEventArgs(System.Windows.Forms.MouseButtons.Middle, 1, 70, 40, 0)]);
                 WaitForFrame(frames);
-                Check(FrameHash(spawned.LastFrame) != beforeMove, "Превью: средняя кнопка мыши двигает модель");
+                Check(FrameHash(previewWindow.LastFrame) != beforeMove, "Превью: средняя кнопка мыши двигает модель");
 
                 form.TestOpen("Abilities", "", "AccurateShot");
                 Application.DoEvents();
-                spawned.Close();
+                previewWindow.Close();
                 Application.DoEvents();
                 Check(form.TestPreview is null, "Превью: окно закрывается");
             }
