@@ -178,12 +178,6 @@ public static class UiTest
             // кнопки панели одежды по подписи
             System.Windows.Forms.Button PanelButton(string text)
             {
-                return Controls(clothes!).OfType<System.Windows.Forms.Button>()
-                    .First(button => button.Text == Loc.T(text));
-            }
-
-            System.Windows.Forms.Button ClothesButton(string text)
-            {
                 return AllControls(clothes!).OfType<System.Windows.Forms.Button>()
                     .First(button => button.Text == Loc.T(text));
             }
@@ -318,9 +312,9 @@ public static class UiTest
             Shot("10b_clothes_shader");
 
             // списки слота: материалы и части тела
-            var partBox = Controls(clothes).OfType<System.Windows.Forms.ComboBox>().First(box => box.Name == "partBox");
-            var partsList = Controls(clothes).OfType<System.Windows.Forms.ListBox>().First(box => box.Name == "partsList");
-            var materialBox = Controls(clothes).OfType<System.Windows.Forms.ComboBox>().First(box => box.Name == "materialBox");
+            var partBox = AllControls(clothes).OfType<System.Windows.Forms.ComboBox>().First(box => box.Name == "partBox");
+            var partsList = AllControls(clothes).OfType<System.Windows.Forms.ListBox>().First(box => box.Name == "partsList");
+            var materialBox = AllControls(clothes).OfType<System.Windows.Forms.ComboBox>().First(box => box.Name == "materialBox");
             Check(partBox.Items.Cast<string>().First() == "" && partBox.Items.Contains("RightLowerLeg") && !partBox.Items.Contains("None"),
                 "Одежда: список частей тела — пустая строка (None) и значения TattooBodyPart");
             // пустое значение None не попадает в конфиг
@@ -665,14 +659,14 @@ public static class UiTest
             log.AppendLine($"     удаление варианта: строк {rowCountBefore}, средний {middleTier}/{middleColor}, следующий {TierAt(middle + 1)}/{afterMiddleColor}, последний {lastTier}/{lastColor}");
             var scrollOffset = clothes.AutoScrollPosition;
             table.CurrentCell = table.Rows[middle].Cells["base"];
-            ClothesButton("Убрать").PerformClick();
+            PanelButton("Убрать").PerformClick();
             Check(table.Rows.Count == rowCountBefore - 1
                   && ClothesTextures.FindSet(hatEntry.Current, 0, middleTier!, middleColor!) is null
                   && ColorAt(table.CurrentCell!.RowIndex) == afterMiddleColor,
                 $"Удаление варианта: без вопроса, выбран следующий (был {middleColor}, выбран {ColorAt(table.CurrentCell!.RowIndex)})");
             // убирая последний вариант, выбирается предыдущий
             table.CurrentCell = table.Rows[table.Rows.Count - 1].Cells["base"];
-            ClothesButton("Убрать").PerformClick();
+            PanelButton("Убрать").PerformClick();
             Check(table.Rows.Count == rowCountBefore - 2
                   && ClothesTextures.FindSet(hatEntry.Current, 0, lastTier!, lastColor!) is null
                   && ColorAt(table.CurrentCell!.RowIndex) == ColorAt(table.Rows.Count - 1)
@@ -1052,12 +1046,6 @@ public static class UiTest
             return null;
         }
         return view.GetProperties().Cast<PropertyDescriptor>().FirstOrDefault(p => p.Name == name);
-    }
-
-    // все вложенные элементы на любом уровне
-    internal static IEnumerable<System.Windows.Forms.Control> Controls(System.Windows.Forms.Control parent)
-    {
-        return parent.Controls.Cast<System.Windows.Forms.Control>().SelectMany(child => new[] { child }.Concat(Controls(child)));
     }
 
     // все вложенные элементы на любом уровне
